@@ -465,7 +465,7 @@ internal sealed class InstallerForm : Form
             using (var payload = GetResourceStream("payload.zip"))
             using (var archive = new ZipArchive(payload, ZipArchiveMode.Read))
             {
-                archive.ExtractToDirectory(stage, true);
+                archive.ExtractToDirectory(stage);
             }
 
             ValidatePayload(staged);
@@ -480,7 +480,7 @@ internal sealed class InstallerForm : Form
             var installedSetup = Path.Combine(Program.InstallDirectory, "Contents", "Installer", InstalledSetupName);
             var installerDirectory = Path.Combine(Program.InstallDirectory, "Contents", "Installer");
             Directory.CreateDirectory(installerDirectory);
-            var currentInstaller = Environment.ProcessPath;
+            var currentInstaller = Assembly.GetEntryAssembly()!.Location;
             if (string.IsNullOrWhiteSpace(currentInstaller))
                 throw new InvalidOperationException("Installer path is unavailable.");
             var sourceDirectory = Path.GetDirectoryName(currentInstaller)!;
@@ -586,7 +586,7 @@ internal sealed class InstallerForm : Form
             if (start < 0) return AppProductVersion;
             start += marker.Length;
             var end = content.IndexOf('"', start);
-            return end > start ? content[start..end] : AppProductVersion;
+            return end > start ? content.Substring(start, end - start) : AppProductVersion;
         }
         catch
         {
@@ -601,7 +601,7 @@ internal sealed class InstallerForm : Form
     {
         try
         {
-            return Icon.ExtractAssociatedIcon(Environment.ProcessPath!);
+            return Icon.ExtractAssociatedIcon(Assembly.GetEntryAssembly()!.Location);
         }
         catch
         {
@@ -631,7 +631,7 @@ internal sealed class InstallerForm : Form
         if (!_temporaryRun) return;
         try
         {
-            var current = Environment.ProcessPath;
+            var current = Assembly.GetEntryAssembly()!.Location;
             if (!string.IsNullOrWhiteSpace(current))
                 MoveFileEx(current, null, MoveFileFlags.DelayUntilReboot);
             var directory = Path.GetDirectoryName(current);

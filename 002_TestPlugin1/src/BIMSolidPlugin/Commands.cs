@@ -33,7 +33,9 @@ namespace ExportSolidPlugin
         {
             try
             {
+#if NETCOREAPP
                 System.Windows.Forms.Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
+#endif
             }
             catch
             {

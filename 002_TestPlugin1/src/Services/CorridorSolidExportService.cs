@@ -51,7 +51,7 @@ namespace ExportSolidPlugin.Services
                 if (cId.IsNull)
                     continue;
 
-                if (tr.GetObject(cId, OpenMode.ForRead) is not Corridor corridor)
+                if (tr.GetObject(cId, OpenMode.ForRead) is not Autodesk.Civil.DatabaseServices.Corridor corridor)
                     continue;
 
                 progressWindow?.AddCorridorNode(cItem.DisplayName);
@@ -110,7 +110,7 @@ namespace ExportSolidPlugin.Services
         }
 
         public bool ExportCodeSolids(
-            Corridor corridor,
+            Autodesk.Civil.DatabaseServices.Corridor corridor,
             Database targetDb,
             string corridorName,
             string codeName,

@@ -18,7 +18,7 @@ namespace ExportSolidPlugin.Services
         public void AttachMissingSelectedPropertySetsFromCorridor(
             Database srcDb,
             Database targetDb,
-            Corridor sourceCorridor,
+            Autodesk.Civil.DatabaseServices.Corridor sourceCorridor,
             ObjectIdCollection solidIds,
             List<PropertySetDefinitionItem> selectedDefs)
         {

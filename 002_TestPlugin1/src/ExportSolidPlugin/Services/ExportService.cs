@@ -43,7 +43,9 @@ namespace ExportSolidPlugin.Services
             using (var fbd = new FolderBrowserDialog())
             {
                 fbd.Description = "Select export folder";
+#if NETCOREAPP
                 fbd.UseDescriptionForTitle = true;
+#endif
                 return fbd.ShowDialog() == DialogResult.OK ? fbd.SelectedPath : null;
             }
         }

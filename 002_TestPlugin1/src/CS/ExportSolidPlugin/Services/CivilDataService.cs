@@ -52,7 +52,7 @@ namespace ExportSolidPlugin.Services
                     {
                         foreach (ObjectId id in civilDoc.CorridorCollection)
                         {
-                            var corridor = tr.GetObject(id, OpenMode.ForRead) as Corridor;
+                            var corridor = tr.GetObject(id, OpenMode.ForRead) as Autodesk.Civil.DatabaseServices.Corridor;
                             if (corridor == null) continue;
 
                             var handle = id.Handle.ToString();
@@ -174,7 +174,7 @@ namespace ExportSolidPlugin.Services
             return new CorridorValidationResult { IsValid = true, Codes = codes };
         }
 
-        private static string[] SafeGetCorridorShapeCodes(Corridor c, Transaction tr, out string skipReason)
+        private static string[] SafeGetCorridorShapeCodes(Autodesk.Civil.DatabaseServices.Corridor c, Transaction tr, out string skipReason)
         {
             string[] TryReflect(object obj, string memberName, bool isMethod)
             {

@@ -1,3 +1,4 @@
+using System;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using ExportSolidPlugin.Palette;

@@ -4,7 +4,6 @@ using System.Windows.Forms;
 
 namespace ExportSolidPlugin;
 
-public enum GoldButtonStyle { Filled, Outline, Link }
 
 public class GoldButton : Control {
     private static readonly Color Gold     = Color.FromArgb(201, 168, 76);

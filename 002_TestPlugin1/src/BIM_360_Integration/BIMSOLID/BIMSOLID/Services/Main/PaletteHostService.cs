@@ -55,7 +55,7 @@ namespace ExportSolidPlugin.Services.Main
             try
             {
                 // nint.Zero = entire screen DC
-                using var g = System.Drawing.Graphics.FromHwnd(nint.Zero);
+                using var g = System.Drawing.Graphics.FromHwnd(IntPtr.Zero);
                 return g.DpiX / 96f;
             }
             catch { return 1f; }
@@ -171,9 +171,9 @@ namespace ExportSolidPlugin.Services.Main
             {
                 try
                 {
-                    var h = AcadApp.MainWindow?.Handle ?? nint.Zero;
+                    var h = AcadApp.MainWindow?.Handle ?? IntPtr.Zero;
 
-                    if (h != nint.Zero)
+                    if (h != IntPtr.Zero)
                         _floatingHost.Show(new Win32Window(h));
                     else
                         _floatingHost.Show();

@@ -120,7 +120,7 @@ namespace ExportSolidPlugin.Services.Main
                             content,
                             cancellationToken))
                 {
-                    string responseJson = await response.Content.ReadAsStringAsync(cancellationToken);
+                    string responseJson = await response.Content.ReadAsStringAsync();
 
                     if (!response.IsSuccessStatusCode)
                     {
