@@ -913,7 +913,6 @@ namespace ExportSolidPlugin.Palette
 
 
             // ── TreeView — üst banner'ın altında ────────────────────
-            Controls.Add(_topBanner);
             var treeHost = new Panel
             {
                 Dock = DockStyle.Fill,
