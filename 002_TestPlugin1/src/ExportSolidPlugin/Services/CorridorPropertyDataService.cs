@@ -919,7 +919,7 @@ namespace ExportSolidPlugin.Services
             return result;
         }
 
-        private static Dictionary<string, ObjectId> ReadTargetPropertySetDefinitionIdsByNameInTransaction(Transaction tr, Database db)
+        internal static Dictionary<string, ObjectId> ReadTargetPropertySetDefinitionIdsByNameInTransaction(Transaction tr, Database db)
         {
             var result = new Dictionary<string, ObjectId>(StringComparer.OrdinalIgnoreCase);
 

@@ -104,7 +104,7 @@ namespace ExportSolidPlugin.Services
                     // Update display codes
                     foreach (var corridor in _state.Corridors)
                     {
-                        var codes = (corridor.LocalCodes?.Length > 0) 
+                        var codes = _state.HasAnyLocalCode(corridor.LocalCodes)
                             ? corridor.LocalCodes 
                             : (_state.GlobalCodes ?? new string[0]);
                         corridor.CachedDisplayCodes = codes.Take(5).ToArray();
