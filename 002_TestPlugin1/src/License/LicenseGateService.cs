@@ -11,6 +11,9 @@ namespace ExportSolidPlugin.License
         // License / init API — single source of truth. Update here if URL ever changes.
         private const string LicenseApiUrl = "https://license-server.example/Documents/Projects/04-Development/BIMSOLID/API/check.php";
 
+        // BIMSOLID_LICENSE_URL (read each time) points the plug-in at another licence server.
+        internal static string ApiUrl => string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable("BIMSOLID_LICENSE_URL")) ? LicenseApiUrl : Environment.GetEnvironmentVariable("BIMSOLID_LICENSE_URL").Trim();
+
         private const int MaxAttempts = 3;
         private static readonly TimeSpan RequestTimeout = TimeSpan.FromSeconds(3);
 
@@ -34,7 +37,7 @@ namespace ExportSolidPlugin.License
             {
                 try
                 {
-                    using (var req = new HttpRequestMessage(HttpMethod.Get, LicenseApiUrl))
+                    using (var req = new HttpRequestMessage(HttpMethod.Get, ApiUrl))
                     using (var response = HttpClient.SendAsync(req, HttpCompletionOption.ResponseHeadersRead).GetAwaiter().GetResult())
                     {
                         return true;

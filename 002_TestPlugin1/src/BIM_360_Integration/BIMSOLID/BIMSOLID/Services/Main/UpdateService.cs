@@ -75,6 +75,9 @@ namespace ExportSolidPlugin.Services.Main
         private const string CheckUpdateUrl =
             "https://plugin-updates.example/Documents/Projects/04-Development/BIMSOLID/API/check_update.php";
 
+        // BIMSOLID_UPDATE_URL (read each time) points the plug-in at another update server.
+        private static string UpdateUrl => string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable("BIMSOLID_UPDATE_URL")) ? CheckUpdateUrl : Environment.GetEnvironmentVariable("BIMSOLID_UPDATE_URL").Trim();
+
         private static readonly HttpClient HttpClient = CreateHttpClient();
 
         private static readonly JsonSerializerOptions JsonOptions = new JsonSerializerOptions
@@ -116,7 +119,7 @@ namespace ExportSolidPlugin.Services.Main
                             Encoding.UTF8,
                             "application/json"))
                 using (HttpResponseMessage response = await HttpClient.PostAsync(
-                            CheckUpdateUrl,
+                            UpdateUrl,
                             content,
                             cancellationToken))
                 {
