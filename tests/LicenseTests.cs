@@ -124,6 +124,8 @@ namespace BIMSolid.Tests
         /// <summary>Per test: own application data folder (XDG_CONFIG_HOME under Mono), no server URLs, no session.</summary>
         public abstract class Isolated : IDisposable
         {
+            // A closed local port: no test ever reaches the hosts named in the code.
+            private const string Closed = "http://127.0.0.1:9/";
             private readonly string _dir = Path.Combine(Path.GetTempPath(), "bimsolid-lic-" + Guid.NewGuid().ToString("N"));
             private readonly string _oldXdg = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
 
@@ -131,16 +133,16 @@ namespace BIMSolid.Tests
             {
                 Directory.CreateDirectory(_dir);
                 Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _dir);
-                Environment.SetEnvironmentVariable("BIMSOLID_LICENSE_URL", null);
-                Environment.SetEnvironmentVariable("BIMSOLID_UPDATE_URL", null);
+                Environment.SetEnvironmentVariable("BIMSOLID_LICENSE_URL", Closed);
+                Environment.SetEnvironmentVariable("BIMSOLID_UPDATE_URL", Closed);
                 LicenseManager.ClearCache(deleteSessionFile: true);
             }
 
             public void Dispose()
             {
                 LicenseManager.ClearCache(deleteSessionFile: true);
-                Environment.SetEnvironmentVariable("BIMSOLID_LICENSE_URL", null);
-                Environment.SetEnvironmentVariable("BIMSOLID_UPDATE_URL", null);
+                Environment.SetEnvironmentVariable("BIMSOLID_LICENSE_URL", Closed);
+                Environment.SetEnvironmentVariable("BIMSOLID_UPDATE_URL", Closed);
                 Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _oldXdg);
                 try { Directory.Delete(_dir, true); } catch { }
             }
