@@ -230,7 +230,7 @@ namespace ExportSolidPlugin.Services
                 .ToList();
         }
 
-        private static Autodesk.AutoCAD.DatabaseServices.ObjectId GetObjectIdFromHandle(Database db, string handleStr)
+        internal static Autodesk.AutoCAD.DatabaseServices.ObjectId GetObjectIdFromHandle(Database db, string handleStr)
         {
             if (db == null || string.IsNullOrWhiteSpace(handleStr))
                 return Autodesk.AutoCAD.DatabaseServices.ObjectId.Null;
