@@ -5,7 +5,7 @@
 //   new Corridor(string name), Corridor.ShapeCodes (List<string>), Corridor.Baselines (List<Baseline>)
 //   new Baseline(string name) { IsEnabled }, Baseline.BaselineRegions (List<BaselineRegion>), new BaselineRegion(string name)
 //   new TinSurface(), TinSurface.AddTriangle(a, b, c), GetTriangles(), GeometricExtents, AddTransformOperation(),
-//   CreateSolidAtDepth(depthSigned), TinSurface.SolidTriangleLimit (static, 2000)
+//   CreateSolidAtDepth(depthSigned), TinSurface.SolidTriangleLimit (static, 100)
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -154,7 +154,7 @@ namespace Autodesk.Civil.DatabaseServices
         public TinSurface() { }
 
         /// <summary>Stand-in-only: CreateSolidAtDepth fails on surfaces with more triangles than this.</summary>
-        public static int SolidTriangleLimit { get; set; } = 2000;
+        public static int SolidTriangleLimit { get; set; } = 100;
 
         public SurfaceOperationCollection Operations => _operations;
 
