@@ -7,9 +7,7 @@
 //   mono stubs/LicenseServer/bin/LicenseServer.exe <port>
 //   BIMSOLID_LICENSE_URL=http://127.0.0.1:<port>/check.php
 using System;
-using System.IO;
 using System.Net;
-using System.Text;
 using System.Text.RegularExpressions;
 
 namespace LicenseServerStandIn
@@ -27,32 +25,12 @@ namespace LicenseServerStandIn
                 return 2;
             }
 
-            var listener = new HttpListener();
-            listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
-            listener.Start();
-            Console.WriteLine("Licence server stand-in on http://127.0.0.1:" + port + "/check.php (refuses every sign-in and check)");
-
-            while (listener.IsListening)
-            {
-                HttpListenerContext ctx;
-                try { ctx = listener.GetContext(); }
-                catch { break; }
-
-                try { Answer(ctx); }
-                catch (Exception ex) { Console.Error.WriteLine(ex.Message); }
-            }
-
+            JsonListener.Serve(port, "Licence server stand-in on http://127.0.0.1:" + port + "/check.php (refuses every sign-in and check)", Answer);
             return 0;
         }
 
-        private static void Answer(HttpListenerContext ctx)
+        private static (int, string) Answer(HttpListenerRequest req, string body)
         {
-            var req = ctx.Request;
-            string body = string.Empty;
-            if (req.HasEntityBody)
-                using (var reader = new StreamReader(req.InputStream, req.ContentEncoding ?? Encoding.UTF8))
-                    body = reader.ReadToEnd();
-
             int code = 200;
             string json;
             string action = Field(body, "action");
@@ -75,13 +53,7 @@ namespace LicenseServerStandIn
 
             Console.WriteLine(DateTime.Now.ToString("HH:mm:ss") + " " + req.HttpMethod + " " + req.Url.AbsolutePath +
                               (action.Length > 0 ? " action=" + action + " email=" + Field(body, "email") : string.Empty) + " -> " + code);
-
-            var bytes = Encoding.UTF8.GetBytes(json);
-            ctx.Response.StatusCode = code;
-            ctx.Response.ContentType = "application/json; charset=utf-8";
-            ctx.Response.ContentLength64 = bytes.Length;
-            ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
-            ctx.Response.Close();
+            return (code, json);
         }
 
         // A string field of a flat JSON object.

@@ -7,9 +7,7 @@
 //        [--title "..."] [--message "..."] [--download-url http://...]
 //   BIMSOLID_UPDATE_URL=http://127.0.0.1:<port>/check_update.php
 using System;
-using System.IO;
 using System.Net;
-using System.Text;
 using System.Text.RegularExpressions;
 
 namespace UpdateServerStandIn
@@ -44,33 +42,13 @@ namespace UpdateServerStandIn
                 }
             }
 
-            var listener = new HttpListener();
-            listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
-            listener.Start();
-            Console.WriteLine("Update server stand-in on http://127.0.0.1:" + port + "/check_update.php (latest " + _latest +
-                              (_mandatory ? ", mandatory" : string.Empty) + ")");
-
-            while (listener.IsListening)
-            {
-                HttpListenerContext ctx;
-                try { ctx = listener.GetContext(); }
-                catch { break; }
-
-                try { Answer(ctx); }
-                catch (Exception ex) { Console.Error.WriteLine(ex.Message); }
-            }
-
+            JsonListener.Serve(port, "Update server stand-in on http://127.0.0.1:" + port + "/check_update.php (latest " + _latest +
+                                     (_mandatory ? ", mandatory" : string.Empty) + ")", Answer);
             return 0;
         }
 
-        private static void Answer(HttpListenerContext ctx)
+        private static (int, string) Answer(HttpListenerRequest req, string body)
         {
-            var req = ctx.Request;
-            string body = string.Empty;
-            if (req.HasEntityBody)
-                using (var reader = new StreamReader(req.InputStream, req.ContentEncoding ?? Encoding.UTF8))
-                    body = reader.ReadToEnd();
-
             int code = 200;
             string json;
             string posted = string.Empty;
@@ -104,13 +82,7 @@ namespace UpdateServerStandIn
 
             Console.WriteLine(DateTime.Now.ToString("HH:mm:ss") + " " + req.HttpMethod + " " + req.Url.AbsolutePath +
                               (posted.Length > 0 ? " version=" + posted : string.Empty) + " -> " + code);
-
-            var bytes = Encoding.UTF8.GetBytes(json);
-            ctx.Response.StatusCode = code;
-            ctx.Response.ContentType = "application/json; charset=utf-8";
-            ctx.Response.ContentLength64 = bytes.Length;
-            ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
-            ctx.Response.Close();
+            return (code, json);
         }
 
         private static bool IsNewer(string latest, string current)
