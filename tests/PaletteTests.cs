@@ -2,9 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -111,11 +108,18 @@ namespace BIMSolid.Tests
                               + Surface("S1") + Surface("S2"));
             var (palette, state) = NewPalette();
 
-            using (var server = new RefusingTrialLicenseServer())
+            // A local licence server that refuses (expired) and says the plan is "trial".
+            string? savedUrl = Environment.GetEnvironmentVariable("BIMSOLID_LICENSE_URL");
+            using (var server = new LicenseTestKit.JsonResponder("{\"status\":\"expired\",\"plan\":\"trial\",\"error_code\":\"expired\"}"))
             {
-                var info = Task.Run(() => LicenseManager.CheckLicenseAsync("trial@example.com")).GetAwaiter().GetResult();
-                Assert.Equal("trial", info.Plan);
-                Assert.NotEqual(LicenseStatus.Valid, info.Status);
+                Environment.SetEnvironmentVariable("BIMSOLID_LICENSE_URL", server.Url);
+                try
+                {
+                    var info = Task.Run(() => LicenseManager.CheckLicenseAsync("trial@example.com")).GetAwaiter().GetResult();
+                    Assert.Equal("trial", info.Plan);
+                    Assert.NotEqual(LicenseStatus.Valid, info.Status);
+                }
+                finally { Environment.SetEnvironmentVariable("BIMSOLID_LICENSE_URL", savedUrl); }
             }
 
             try
@@ -261,45 +265,5 @@ namespace BIMSolid.Tests
 
         private static string[] SurfaceRows(ExportSolidPalette palette) =>
             Find<VirtualSurfaceList>(palette).Rows.Select(r => r.Surface.DisplayName).ToArray();
-
-        /// <summary>A local licence server that refuses (expired) and says the plan is "trial"; BIMSOLID_LICENSE_URL points at it.</summary>
-        private sealed class RefusingTrialLicenseServer : IDisposable
-        {
-            private readonly HttpListener _listener = new HttpListener();
-            private readonly string? _savedUrl = Environment.GetEnvironmentVariable("BIMSOLID_LICENSE_URL");
-
-            public RefusingTrialLicenseServer()
-            {
-                var probe = new TcpListener(IPAddress.Loopback, 0);
-                probe.Start();
-                int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-                probe.Stop();
-                var url = $"http://127.0.0.1:{port}/";
-                _listener.Prefixes.Add(url);
-                _listener.Start();
-                Task.Run(() =>
-                {
-                    while (_listener.IsListening)
-                    {
-                        try
-                        {
-                            var ctx = _listener.GetContext();
-                            var body = Encoding.UTF8.GetBytes("{\"status\":\"expired\",\"plan\":\"trial\",\"error_code\":\"expired\"}");
-                            ctx.Response.ContentType = "application/json";
-                            ctx.Response.OutputStream.Write(body, 0, body.Length);
-                            ctx.Response.Close();
-                        }
-                        catch { }
-                    }
-                });
-                Environment.SetEnvironmentVariable("BIMSOLID_LICENSE_URL", url);
-            }
-
-            public void Dispose()
-            {
-                Environment.SetEnvironmentVariable("BIMSOLID_LICENSE_URL", _savedUrl);
-                try { _listener.Stop(); _listener.Close(); } catch { }
-            }
-        }
     }
 }
