@@ -137,39 +137,8 @@ namespace ExportSolidPlugin.Palette.Alerts
             btnLater.MouseLeave += (s, e) => { laterH = false; btnLater.Invalidate(); };
             btnLater.Click += (s, e) => { _choice = UpdateDialogChoice.Later; DialogResult = DialogResult.Cancel; Close(); };
 
-            var btnDownload = new Panel { Name = "btnDownload", Bounds = new Rectangle(AlertTheme.Sc(14) + btnHalf + gap, btnY, btnHalf, btnH), Cursor = Cursors.Hand, BackColor = Color.Transparent };
-            bool downloadH = false;
-            btnDownload.Paint += (s, e) =>
-            {
-                var g = e.Graphics;
-                g.SmoothingMode = SmoothingMode.AntiAlias;
-                var rect = new Rectangle(0, 0, btnDownload.Width - 1, btnDownload.Height - 1);
-                if (downloadH)
-                {
-                    for (int ring = 6; ring >= 1; ring--)
-                    {
-                        using (var halo = AlertTheme.RoundRect(new Rectangle(rect.X - ring, rect.Y - ring, rect.Width + ring * 2, rect.Height + ring * 2), AlertTheme.Sc(8) + ring))
-                        using (var b = new SolidBrush(Color.FromArgb(System.Math.Max(0, 28 - ring * 4), AlertTheme.Gold.R, AlertTheme.Gold.G, AlertTheme.Gold.B)))
-                            g.FillPath(b, halo);
-                    }
-                }
-                using (var path = AlertTheme.RoundRect(rect, AlertTheme.Sc(8)))
-                using (var fill = new SolidBrush(downloadH ? Color.FromArgb(68, 52, 14) : Color.FromArgb(48, 37, 10)))
-                using (var pen = new Pen(Color.FromArgb(downloadH ? 220 : 140, AlertTheme.Gold.R, AlertTheme.Gold.G, AlertTheme.Gold.B), downloadH ? 2f : 1.5f))
-                {
-                    g.FillPath(fill, path);
-                    g.DrawPath(pen, path);
-                }
-                using (var f = new Font("Segoe UI", 11f, FontStyle.Bold))
-                using (var b = new SolidBrush(Color.FromArgb(downloadH ? 255 : 220, AlertTheme.Gold.R, AlertTheme.Gold.G, AlertTheme.Gold.B)))
-                {
-                    var sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
-                    g.DrawString("Download", f, b, new RectangleF(0, 0, btnDownload.Width, btnDownload.Height), sf);
-                }
-            };
-            btnDownload.MouseEnter += (s, e) => { downloadH = true; btnDownload.Invalidate(); };
-            btnDownload.MouseLeave += (s, e) => { downloadH = false; btnDownload.Invalidate(); };
-            btnDownload.Click += (s, e) => { _choice = UpdateDialogChoice.Download; DialogResult = DialogResult.OK; Close(); };
+            var btnDownload = AlertTheme.PrimaryButton("btnDownload", "Download", new Rectangle(AlertTheme.Sc(14) + btnHalf + gap, btnY, btnHalf, btnH),
+                (s, e) => { _choice = UpdateDialogChoice.Download; DialogResult = DialogResult.OK; Close(); });
 
             body.Controls.AddRange(new Control[] { infoBox, btnLater, btnDownload });
             Controls.Add(body);

@@ -118,41 +118,9 @@ namespace ExportSolidPlugin.Palette.Alerts
             // Buttons
             int btnH = AlertTheme.Sc(44);
             int btnY = AlertTheme.Sc(208);
-            
 
-            var btnOk = new Panel { Bounds = new Rectangle(AlertTheme.Sc(14), btnY, w - AlertTheme.Sc(28), btnH), Cursor = Cursors.Hand, BackColor = Color.Transparent };
-            bool okH = false;
-            btnOk.Paint += (s, e) =>
-            {
-                var g = e.Graphics;
-                g.SmoothingMode = SmoothingMode.AntiAlias;
-                var rect = new Rectangle(0, 0, btnOk.Width - 1, btnOk.Height - 1);
-                if (okH)
-                {
-                    for (int ring = 6; ring >= 1; ring--)
-                    {
-                        using (var halo = AlertTheme.RoundRect(new Rectangle(rect.X - ring, rect.Y - ring, rect.Width + ring * 2, rect.Height + ring * 2), AlertTheme.Sc(8) + ring))
-                        using (var b = new SolidBrush(Color.FromArgb(System.Math.Max(0, 28 - ring * 4), AlertTheme.Gold.R, AlertTheme.Gold.G, AlertTheme.Gold.B)))
-                            g.FillPath(b, halo);
-                    }
-                }
-                using (var path = AlertTheme.RoundRect(rect, AlertTheme.Sc(8)))
-                using (var fill = new SolidBrush(okH ? Color.FromArgb(68, 52, 14) : Color.FromArgb(48, 37, 10)))
-                using (var pen = new Pen(Color.FromArgb(okH ? 220 : 140, AlertTheme.Gold.R, AlertTheme.Gold.G, AlertTheme.Gold.B), okH ? 2f : 1.5f))
-                {
-                    g.FillPath(fill, path);
-                    g.DrawPath(pen, path);
-                }
-                using (var f = new Font("Segoe UI", 11f, FontStyle.Bold))
-                using (var b = new SolidBrush(Color.FromArgb(okH ? 255 : 220, AlertTheme.Gold.R, AlertTheme.Gold.G, AlertTheme.Gold.B)))
-                {
-                    var sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
-                    g.DrawString("OK", f, b, new RectangleF(0, 0, btnOk.Width, btnOk.Height), sf);
-                }
-            };
-            btnOk.MouseEnter += (s, e) => { okH = true; btnOk.Invalidate(); };
-            btnOk.MouseLeave += (s, e) => { okH = false; btnOk.Invalidate(); };
-            btnOk.Click += (s, e) => { DialogResult = DialogResult.OK; Close(); };
+            var btnOk = AlertTheme.PrimaryButton("btnOk", "OK", new Rectangle(AlertTheme.Sc(14), btnY, w - AlertTheme.Sc(28), btnH),
+                (s, e) => { DialogResult = DialogResult.OK; Close(); });
 
             body.Controls.AddRange(new Control[] { iconPanel, infoBox, btnOk });
             Controls.Add(body);
