@@ -110,9 +110,9 @@ namespace BIMSolid.Tests
             "*Model_Space: ref Main Road, ref Side Street|Main Road(Pave): Main Road:Pave|Main Road(Base): Main Road:Base|Main Road: ref Main Road(Pave), ref Main Road(Base)"
             + "|Side Street(Pave): Side Street:Pave|Side Street(Base): Side Street:Base|Side Street: ref Side Street(Pave), ref Side Street(Base)")]
         [InlineData(BlockMode.AllCorridors,
-            "*Model_Space: ref Pave, ref Base|Pave: Main Road:Pave, Side Street:Pave|Base: Main Road:Base, Side Street:Base")]
-        [InlineData(BlockMode.AllCorridorsWithCodes,
             "*Model_Space: ref Corridors|Corridors: Main Road:Pave, Main Road:Base, Side Street:Pave, Side Street:Base")]
+        [InlineData(BlockMode.AllCorridorsWithCodes,
+            "*Model_Space: ref Pave, ref Base|Pave: Main Road:Pave, Side Street:Pave|Base: Main Road:Base, Side Street:Base")]
         public void BlockMode_PutsTheSolidsIntoTheBlocksItNames(BlockMode mode, string expected)
         {
             using var run = new Run();

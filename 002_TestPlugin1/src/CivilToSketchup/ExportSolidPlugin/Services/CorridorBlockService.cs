@@ -143,7 +143,7 @@ namespace ExportSolidPlugin.Services
             }
         }
 
-        private static void ApplyAllCorridors(
+        private static void ApplyAllCorridorsWithCodes(
             Database db,
             Transaction tr,
             BlockTable bt,
@@ -209,7 +209,7 @@ namespace ExportSolidPlugin.Services
             }
         }
 
-        private static void ApplyAllCorridorsWithCodes(
+        private static void ApplyAllCorridors(
             Database db,
             Transaction tr,
             BlockTable bt,
