@@ -76,6 +76,7 @@ namespace BIMSolid.Tests
                 var items = Find<ListView>(d).Items.Cast<ListViewItem>().ToList();
                 offered = items.Select(i => i.Text).ToArray();
                 items.First(i => i.Text == "Pave").Tag = true;   // what a click on the row does
+                Find<TextBox>(d).Text = "Ba";                    // a filter that hides the checked code
                 Button(d, "OK").PerformClick();
             });
             palette.PickGlobalCodes();

@@ -121,6 +121,7 @@ namespace ExportSolidPlugin.Palette
 
         private string[] _allCodes = Array.Empty<string>();
         private string _currentFilter = "";
+        private HashSet<string> _hiddenChecked = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         private int _hotIndex = -1; // آیتم خاکستری (hover)
         public string[] SelectedCodes { get; private set; } = Array.Empty<string>();
 
@@ -742,6 +743,7 @@ namespace ExportSolidPlugin.Palette
             var checkedNow = GetCheckedCodes();
             var list = string.IsNullOrEmpty(filter) ? _allCodes
                        : _allCodes.Where(c => c != null && c.IndexOf(filter, StringComparison.OrdinalIgnoreCase) >= 0).ToArray();
+            _hiddenChecked = new HashSet<string>(checkedNow.Except(list, StringComparer.OrdinalIgnoreCase), StringComparer.OrdinalIgnoreCase);
             LoadItems(list, checkedNow);
         }
 
@@ -776,6 +778,7 @@ namespace ExportSolidPlugin.Palette
         }
         // ===== Checked state is read from Tag (single source of truth) =====
         // CheckBoxes=false: the checkbox is owner-drawn; Tag bool holds the state.
+        // Checked codes hidden by the search filter are kept in _hiddenChecked.
         private string[] GetCheckedCodes()
         {
             if (_lv == null) return Array.Empty<string>();
@@ -783,6 +786,7 @@ namespace ExportSolidPlugin.Palette
             foreach (ListViewItem it in _lv.Items)
                 if (it?.Tag is bool sel && sel && !string.IsNullOrWhiteSpace(it.Text))
                     list.Add(it.Text.Trim());
+            list.AddRange(_hiddenChecked);
             return list.ToArray();
         }
 
