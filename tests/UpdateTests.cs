@@ -75,8 +75,8 @@ namespace BIMSolid.Tests
             Assert.Equal(expected, choice);
         }
 
-        // Commands.CheckForUpdateOnceAsync: "Later" on a mandatory update keeps the palette closed,
-        // on an optional one it opens.
+        // Commands.CheckForUpdateOnceAsync: "Later" on a mandatory update keeps the palette closed, and the next run asks
+        // again; on an optional one it opens, and the next run does not ask.
         [Theory]
         [InlineData(true, false)]
         [InlineData(false, true)]
@@ -107,6 +107,11 @@ namespace BIMSolid.Tests
                 Assert.Equal(new[] { "UpdateAvailableDialog" }, shown);
                 Assert.True(Commands.LastUpdateResult.UpdateAvailable);
                 Assert.Equal(mandatory, Commands.LastUpdateResult.Mandatory);
+
+                keepOpen = LicenseTestKit.RunUi(() => (Task<bool>)checkOnce.Invoke(null, new object[] { null }));   // BIMSOLID run again
+
+                Assert.Equal(expectedKeepOpen, keepOpen);
+                Assert.Equal(mandatory ? 2 : 1, shown.Count);
             }
             finally
             {

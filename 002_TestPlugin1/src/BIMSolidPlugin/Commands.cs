@@ -133,7 +133,7 @@ namespace ExportSolidPlugin
 
         private static async Task<bool> CheckForUpdateOnceAsync(System.Windows.Forms.IWin32Window owner)
         {
-            if (_updateChecked) return true;
+            if (_updateChecked && _lastUpdateResult?.Mandatory != true) return true;
             _updateChecked = true;
 
             try
