@@ -34,7 +34,7 @@ namespace ExportSolidPlugin.Palette
         private Panel _pbFillRef;
         private Panel _pbWrapRef;
         private Panel _topBanner;
-        private Panel _miniPbFill, _miniPbFill2;
+        private Panel _miniPbFillUnused, _miniPbFill;
         private int _miniPbDone, _miniPbTotal;
         private Button _btnClose;
 
@@ -78,10 +78,10 @@ namespace ExportSolidPlugin.Palette
                 _lblTiles.ForeColor = Color.FromArgb(180, 160, 70);
                 _lblTiles.Refresh();
                 // Reset mini progress for new surface
-                if (_miniPbFill2 != null)
+                if (_miniPbFill != null)
                 {
-                    _miniPbFill2.Width = 0;
-                    _miniPbFill2.Parent?.Refresh();
+                    _miniPbFill.Width = 0;
+                    _miniPbFill.Parent?.Refresh();
                 }
             });
         }
@@ -96,15 +96,15 @@ namespace ExportSolidPlugin.Palette
                 _lblTiles.Text = "◉  " + surfaceName + suffix;
                 _lblTiles.ForeColor = Color.FromArgb(200, 200, 210);
                 _lblTiles.Refresh();
-                if (_miniPbFill2 != null)
+                if (_miniPbFill != null)
                 {
-                    int trackW = _miniPbFill2.Parent?.Width ?? 440;
+                    int trackW = _miniPbFill.Parent?.Width ?? 440;
                     int newW = total > 0 ? (int)((double)(trackW * done) / total) : 0;
-                    _miniPbFill2.Width = newW;
-                    _miniPbFill2.BackColor = (done >= total && total > 0)
+                    _miniPbFill.Width = newW;
+                    _miniPbFill.BackColor = (done >= total && total > 0)
                         ? Color.FromArgb(34, 197, 94)
                         : Color.FromArgb(80, 140, 255);
-                    _miniPbFill2.Parent?.Refresh();
+                    _miniPbFill.Parent?.Refresh();
                 }
             });
         }
@@ -157,8 +157,8 @@ namespace ExportSolidPlugin.Palette
                     TryParseAndAddSolids(message);
                     UpdateLabels();
                 }
-                if (message.StartsWith("TILES: ") && int.TryParse(message.Replace("TILES: ", "").Trim(), out int t))
-                    SetTotalTiles(t);
+                if (message.StartsWith("TILES: ") && int.TryParse(message.Replace("TILES: ", "").Trim(), out int tiles))
+                    SetTotalTiles(tiles);
             });
         }
 
@@ -229,14 +229,14 @@ namespace ExportSolidPlugin.Palette
                         okCount++;
                 }
 
-                int total2 = okCount + failCount + skippedCount;
+                int itemCount = okCount + failCount + skippedCount;
 
                 // Tiles label — summary
                 if (_lblTiles != null)
                 {
                     int failedAll = failCount + skippedCount;
                     string heading = okCount == 0 ? "Failed" : failedAll == 0 ? "Complete" : "Summary";
-                    _lblTiles.Text = $"{heading}  {total2} / {total2}     ✓ {okCount}   ✗ {failedAll}";
+                    _lblTiles.Text = $"{heading}  {itemCount} / {itemCount}     ✓ {okCount}   ✗ {failedAll}";
                     _lblTiles.ForeColor = okCount == 0 ? Color.FromArgb(220, 60, 60)
                         : failedAll == 0 ? Color.FromArgb(34, 197, 94)
                         : Color.FromArgb(220, 180, 80);
@@ -249,11 +249,11 @@ namespace ExportSolidPlugin.Palette
                 }
 
                 // Mini progress bar 100% veya failed renk
-                if (_miniPbFill2 != null)
+                if (_miniPbFill != null)
                 {
-                    _miniPbFill2.Width = _miniPbFill2.Parent?.Width ?? 440;
-                    _miniPbFill2.BackColor = failCount == 0 ? Color.FromArgb(34, 197, 94) : Color.FromArgb(220, 160, 40);
-                    _miniPbFill2.Parent?.Refresh();
+                    _miniPbFill.Width = _miniPbFill.Parent?.Width ?? 440;
+                    _miniPbFill.BackColor = failCount == 0 ? Color.FromArgb(34, 197, 94) : Color.FromArgb(220, 160, 40);
+                    _miniPbFill.Parent?.Refresh();
                 }
             });
         }
@@ -358,12 +358,12 @@ namespace ExportSolidPlugin.Palette
                 foreach (TreeNode child in corridorNode.Nodes)
                     if (child.Text.Contains(codeName)) { codeNode = child; break; }
                 TreeNode parent = codeNode ?? corridorNode;
-                var child2 = new TreeNode($"         ⚠  {reason}")
+                var reasonNode = new TreeNode($"         ⚠  {reason}")
                 {
                     ForeColor = Color.FromArgb(200, 80, 40),
                     NodeFont = new Font("Plus Jakarta Sans", 8.5f, FontStyle.Italic)
                 };
-                parent.Nodes.Add(child2);
+                parent.Nodes.Add(reasonNode);
                 parent.Expand();
                 _tree.Refresh();
             });
@@ -542,8 +542,8 @@ namespace ExportSolidPlugin.Palette
                     _rootNodes.TryGetValue(surfaceName, out parent);
                 }
                 if (parent == null) return;
-                string skipTag = $"tile:{surfaceName}:{tileName}";
-                if (FindNodeByTagRecursive(parent, skipTag) != null) return;
+                string tileTag = $"tile:{surfaceName}:{tileName}";
+                if (FindNodeByTagRecursive(parent, tileTag) != null) return;
                 var node = new TreeNode("✗   " + tileName)
                 {
                     ForeColor = Color.FromArgb(200, 50, 50),
@@ -829,13 +829,13 @@ namespace ExportSolidPlugin.Palette
                 BackColor = Color.FromArgb(35, 35, 42),
                 Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right
             };
-            _miniPbFill2 = new Panel
+            _miniPbFill = new Panel
             {
                 Location = new Point(0, 0),
                 Size = new Size(0, Sc(4)),
                 BackColor = Color.FromArgb(80, 140, 255)
             };
-            miniPbTrack.Controls.Add(_miniPbFill2);
+            miniPbTrack.Controls.Add(_miniPbFill);
             _topBanner.Resize += (s, e) =>
             {
                 int bw = _topBanner.ClientSize.Width;
@@ -848,7 +848,7 @@ namespace ExportSolidPlugin.Palette
 
             // _lblSolids artık gizli
             _lblSolids = new Label { Text = "", AutoSize = true, Font = new Font("Consolas", 7.5f), ForeColor = Color.FromArgb(80, 80, 92), Location = new Point(0, 0), BackColor = Color.Transparent, Visible = false };
-            _miniPbFill = new Panel();
+            _miniPbFillUnused = new Panel();
 
             _topBanner.Controls.Add(_lblTiles);
             _topBanner.Controls.Add(miniPbTrack);
@@ -935,7 +935,7 @@ namespace ExportSolidPlugin.Palette
                 Visible = true,
                 Indent = 0
             };
-            _tree.HandleCreated += (s2, e2) =>
+            _tree.HandleCreated += (s, e) =>
             {
                 try { _ = SetWindowTheme(_tree.Handle, "DarkMode_Explorer", null); } catch { }
                 try { ShowScrollBar(_tree.Handle, SB_HORZ, false); } catch { }
@@ -975,14 +975,14 @@ namespace ExportSolidPlugin.Palette
                         g.DrawLine(lp, cx, cy, cx + Sc(10), cy);
                         g.DrawLine(lp, cx, e.Bounds.Top, cx, isLast ? cy : e.Bounds.Bottom);
                     }
-                    TreeNode an = e.Node.Parent;
-                    for (int i = lvl - 1; an != null && i > 0; an = an.Parent, i--)
+                    TreeNode ancestor = e.Node.Parent;
+                    for (int i = lvl - 1; ancestor != null && i > 0; ancestor = ancestor.Parent, i--)
                     {
-                        if (an.NextNode != null)
+                        if (ancestor.NextNode != null)
                         {
                             int ax = e.Bounds.Left + (i - 1) * indent + Sc(12);
-                            using (var lp2 = new Pen(GetTreeLineColor(i), 1.8f))
-                                g.DrawLine(lp2, ax, e.Bounds.Top, ax, e.Bounds.Bottom);
+                            using (var ancestorPen = new Pen(GetTreeLineColor(i), 1.8f))
+                                g.DrawLine(ancestorPen, ax, e.Bounds.Top, ax, e.Bounds.Bottom);
                         }
                     }
                 }
