@@ -87,15 +87,15 @@ namespace ExportSolidPlugin.Palette
                 using var pen = new Pen(Color.FromArgb(28, 28, 36));
                 e.Graphics.DrawLine(pen, 0, header.Height - 1, header.Width, header.Height - 1);
             };
-            var lblH = new Label { Text = "  Property sets to keep", Dock = DockStyle.Fill,
+            var lblTitle = new Label { Text = "  Property sets to keep", Dock = DockStyle.Fill,
                 Font = new Font("Segoe UI", 11F, FontStyle.Bold),
                 ForeColor = Color.FromArgb(220, 220, 232), TextAlign = ContentAlignment.MiddleLeft,
                 BackColor = Color.Transparent };
-            var lblC = new Label { Text = "✕", Dock = DockStyle.Right, Width = Sc(40),
+            var lblClose = new Label { Text = "✕", Dock = DockStyle.Right, Width = Sc(40),
                 Font = new Font("Segoe UI", 11F), ForeColor = Color.FromArgb(80, 80, 95),
                 TextAlign = ContentAlignment.MiddleCenter, BackColor = Color.Transparent, Cursor = Cursors.Hand };
-            lblC.Click += (s, e) => { DialogResult = DialogResult.Cancel; Close(); };
-            header.Controls.Add(lblC); header.Controls.Add(lblH);
+            lblClose.Click += (s, e) => { DialogResult = DialogResult.Cancel; Close(); };
+            header.Controls.Add(lblClose); header.Controls.Add(lblTitle);
             layout.Controls.Add(header, 0, 0);
 
             // ── Definitions and their properties ─────

@@ -56,10 +56,10 @@ internal class TileSizeDialog : Form
         var header = new Panel { Dock = DockStyle.Fill, BackColor = Color.FromArgb(12, 12, 16) };
         header.Paint += (s, e) =>
         {
-            using var g = new System.Drawing.Drawing2D.LinearGradientBrush(
+            using var brush = new System.Drawing.Drawing2D.LinearGradientBrush(
                 new Point(0, 0), new Point(header.Width / 2, 0),
                 Color.FromArgb(20, 201, 168, 76), Color.Transparent);
-            e.Graphics.FillRectangle(g, header.ClientRectangle);
+            e.Graphics.FillRectangle(brush, header.ClientRectangle);
             using var p = new Pen(Color.FromArgb(28, 28, 36));
             e.Graphics.DrawLine(p, 0, header.Height - 1, header.Width, header.Height - 1);
         };
@@ -71,16 +71,16 @@ internal class TileSizeDialog : Form
             ForeColor = Color.FromArgb(220, 220, 232),
             TextAlign = ContentAlignment.MiddleLeft, BackColor = Color.Transparent
         };
-        var btnXt = new Label
+        var lblClose = new Label
         {
             Text = "✕", Dock = DockStyle.Right, Width = Sc(40),
             Font = new Font("Segoe UI", 11f), ForeColor = Color.FromArgb(80, 80, 95),
             TextAlign = ContentAlignment.MiddleCenter, BackColor = Color.Transparent, Cursor = Cursors.Hand
         };
-        btnXt.Click += (s, e) => { DialogResult = DialogResult.Cancel; Close(); };
-        btnXt.MouseEnter += (s, e) => btnXt.ForeColor = Color.FromArgb(201, 168, 76);
-        btnXt.MouseLeave += (s, e) => btnXt.ForeColor = Color.FromArgb(80, 80, 95);
-        header.Controls.Add(btnXt);
+        lblClose.Click += (s, e) => { DialogResult = DialogResult.Cancel; Close(); };
+        lblClose.MouseEnter += (s, e) => lblClose.ForeColor = Color.FromArgb(201, 168, 76);
+        lblClose.MouseLeave += (s, e) => lblClose.ForeColor = Color.FromArgb(80, 80, 95);
+        header.Controls.Add(lblClose);
         header.Controls.Add(lblTitle);
         mainLayout.Controls.Add(header, 0, 0);
 
