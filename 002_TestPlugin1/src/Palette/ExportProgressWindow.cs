@@ -201,7 +201,7 @@ namespace ExportSolidPlugin.Palette
                 _btnClose.Enabled = true;
                 _btnClose.Cursor = Cursors.Hand;
                 _btnClose.BackColor = Color.FromArgb(22, 22, 27);
-                _btnClose.ForeColor = success ? Color.FromArgb(201, 168, 76)
+                _btnClose.ForeColor = success ? Theme.Gold
                     : hasErrors ? Color.FromArgb(234, 142, 40)
                     : Color.FromArgb(220, 100, 100);
                 _btnClose.Invalidate();
@@ -1277,7 +1277,7 @@ namespace ExportSolidPlugin.Palette
                 FlatStyle = FlatStyle.Flat;
                 UseVisualStyleBackColor = false;
                 BackColor = Color.FromArgb(22, 22, 27);
-                ForeColor = Color.FromArgb(201, 168, 76); // Text: gold
+                ForeColor = Theme.Gold; // Text: gold
                 Cursor = Cursors.Hand;
             }
 

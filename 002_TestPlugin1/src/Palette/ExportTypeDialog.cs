@@ -78,7 +78,7 @@ namespace ExportSolidPlugin.Palette
             _cardSolid = BuildCard(
                 title: "Solid  (3D)",
                 subtitle: "400×400 tile subdivision → exports as 3D Solids",
-                accent: Color.FromArgb(201, 168, 76));
+                accent: Theme.Gold);
 
             _cardSurf = BuildCard(
                 title: "Surface",
@@ -110,7 +110,7 @@ namespace ExportSolidPlugin.Palette
             var btnOk = new Button { Text = "Next  ▶", Width = Sc(120), Height = Sc(36),
                 Font = new Font("Segoe UI", 10F, FontStyle.Bold),
                 FlatStyle = FlatStyle.Flat, BackColor = Color.FromArgb(22, 22, 28),
-                ForeColor = Color.FromArgb(201, 168, 76), Cursor = Cursors.Hand };
+                ForeColor = Theme.Gold, Cursor = Cursors.Hand };
 
             btnCancel.FlatAppearance.BorderColor = Color.FromArgb(35, 35, 48);
             btnCancel.Click += (s, e) => { DialogResult = DialogResult.Cancel; Close(); };

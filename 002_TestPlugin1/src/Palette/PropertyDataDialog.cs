@@ -116,7 +116,7 @@ namespace ExportSolidPlugin.Palette
                 before.TryGetValue(def.Name, out var old);
                 var defNode = new TreeNode(def.Name)
                 {
-                    Tag = def, ForeColor = Color.FromArgb(201, 168, 76),
+                    Tag = def, ForeColor = Theme.Gold,
                     Checked = previous == null || old != null
                 };
                 foreach (var prop in def.Properties)
@@ -154,7 +154,7 @@ namespace ExportSolidPlugin.Palette
                 ForeColor = Color.FromArgb(90, 90, 108), Cursor = Cursors.Hand };
             var btnOk = new Button { Text = "OK", Width = Sc(120), Height = Sc(36),
                 Font = new Font("Segoe UI", 10F, FontStyle.Bold), FlatStyle = FlatStyle.Flat,
-                BackColor = Color.FromArgb(22, 22, 28), ForeColor = Color.FromArgb(201, 168, 76), Cursor = Cursors.Hand };
+                BackColor = Color.FromArgb(22, 22, 28), ForeColor = Theme.Gold, Cursor = Cursors.Hand };
             btnCancel.FlatAppearance.BorderColor = Color.FromArgb(35, 35, 48);
             btnOk.FlatAppearance.BorderColor = Color.FromArgb(60, 201, 168, 76);
             btnCancel.Click += (s, e) => { DialogResult = DialogResult.Cancel; Close(); };

@@ -78,7 +78,7 @@ internal class TileSizeDialog : Form
             TextAlign = ContentAlignment.MiddleCenter, BackColor = Color.Transparent, Cursor = Cursors.Hand
         };
         lblClose.Click += (s, e) => { DialogResult = DialogResult.Cancel; Close(); };
-        lblClose.MouseEnter += (s, e) => lblClose.ForeColor = Color.FromArgb(201, 168, 76);
+        lblClose.MouseEnter += (s, e) => lblClose.ForeColor = Theme.Gold;
         lblClose.MouseLeave += (s, e) => lblClose.ForeColor = Color.FromArgb(80, 80, 95);
         header.Controls.Add(lblClose);
         header.Controls.Add(lblTitle);
@@ -115,7 +115,7 @@ internal class TileSizeDialog : Form
             Text = "400", Dock = DockStyle.Fill,
             Font = new Font("Segoe UI", 14f, FontStyle.Bold),
             TextAlign = HorizontalAlignment.Center,
-            BackColor = Color.FromArgb(18, 18, 24), ForeColor = Color.FromArgb(201, 168, 76),
+            BackColor = Color.FromArgb(18, 18, 24), ForeColor = Theme.Gold,
             BorderStyle = BorderStyle.FixedSingle
         };
         inputRow.Controls.Add(txtSize);
@@ -184,7 +184,7 @@ internal class TileSizeDialog : Form
             Width = Sc(100), Height = Sc(36), Font = new Font("Segoe UI", 10f, FontStyle.Bold),
             FlatStyle = FlatStyle.Flat,
             BackColor = Color.FromArgb(22, 22, 28),
-            ForeColor = Color.FromArgb(201, 168, 76),
+            ForeColor = Theme.Gold,
             Cursor = Cursors.Hand
         };
         btnOk.FlatAppearance.BorderColor = Color.FromArgb(60, 201, 168, 76);
