@@ -133,9 +133,9 @@ namespace ExportSolidPlugin.Palette
                 BackColor = System.Drawing.Color.FromArgb(16, 14, 8),
                 Margin = new Padding(0)
             };
-            header.Paint += (s2, e2) =>
+            header.Paint += (s, e) =>
             {
-                var g = e2.Graphics;
+                var g = e.Graphics;
                 var hr = header.ClientRectangle;
                 // Obsidian Black gold header flat
                 using (var hg = new System.Drawing.Drawing2D.LinearGradientBrush(
@@ -143,8 +143,8 @@ namespace ExportSolidPlugin.Palette
                     System.Drawing.Color.FromArgb(38, 32, 10), System.Drawing.Color.FromArgb(22, 18, 6)))
                     g.FillRectangle(hg, hr);
                 // Left gold bar Flat
-                using (var bxs = new System.Drawing.SolidBrush(Gold))
-                    g.FillRectangle(bxs, 0, 0, Sc(4), hr.Height);
+                using (var barBrush = new System.Drawing.SolidBrush(Gold))
+                    g.FillRectangle(barBrush, 0, 0, Sc(4), hr.Height);
                 // Bottom gold divider
                 using (var dl = new System.Drawing.Pen(
                     System.Drawing.Color.FromArgb(140, 201, 168, 76), 1.5f))
@@ -158,9 +158,9 @@ namespace ExportSolidPlugin.Palette
                 Height = ScalePx(42),
                 BackColor = Color.Transparent
             };
-            iconBadge.Paint += (s3, e3) =>
+            iconBadge.Paint += (s, e) =>
             {
-                var g = e3.Graphics;
+                var g = e.Graphics;
                 g.SmoothingMode = SmoothingMode.AntiAlias;
                 var br = new Rectangle(2, 2, iconBadge.Width - 4, iconBadge.Height - 4);
                 using (var bgB = new SolidBrush(Color.FromArgb(45, 35, 10)))
@@ -170,8 +170,8 @@ namespace ExportSolidPlugin.Palette
                 }
                 using (var border = new Pen(Color.FromArgb(120, 201, 168, 76), 1.5f))
                 {
-                    using var pb2 = RoundedPanel.GetRoundRectPath(br, 8);
-                    g.DrawPath(border, pb2);
+                    using var pb = RoundedPanel.GetRoundRectPath(br, 8);
+                    g.DrawPath(border, pb);
                 }
                 using (var b = new SolidBrush(Gold))
                 {
@@ -182,9 +182,9 @@ namespace ExportSolidPlugin.Palette
 
             // Title — vẽ trên header, x bắt đầu sau icon badge
             string titleText = string.IsNullOrWhiteSpace(title) ? "Pick Code" : title;
-            header.Paint += (s2, e2) =>
+            header.Paint += (s, e) =>
             {
-                var g = e2.Graphics;
+                var g = e.Graphics;
                 g.SmoothingMode = SmoothingMode.AntiAlias;
                 int x = ScalePx(16) + iconBadge.Width + ScalePx(12);
                 int maxW = header.Width - x - ScalePx(44);
@@ -366,8 +366,8 @@ namespace ExportSolidPlugin.Palette
                 {
                     // subtle gold hover dot
                     int dx = b.X + ScalePx(18), dy = b.Y + b.Height / 2;
-                    using (var pen2 = new Pen(Color.FromArgb(60, 201, 168, 76), 1.2f))
-                        g.DrawEllipse(pen2, dx - ScalePx(5), dy - ScalePx(5), ScalePx(10), ScalePx(10));
+                    using (var ringPen = new Pen(Color.FromArgb(60, 201, 168, 76), 1.2f))
+                        g.DrawEllipse(ringPen, dx - ScalePx(5), dy - ScalePx(5), ScalePx(10), ScalePx(10));
                 }
 
                 // Hover border dọc xung quanh toàn dòng
@@ -447,18 +447,18 @@ namespace ExportSolidPlugin.Palette
             // ── BUTTONS ───────────────────────────────────────────────
             System.Windows.Forms.Button MakeBtn(string txt,
                 System.Drawing.Color fg, System.Drawing.Color border,
-                System.Drawing.Color atw)
+                System.Drawing.Color back)
             {
                 return new System.Windows.Forms.Button
                 {
                     Text = txt, Width = ScalePx(90), Height = ScalePx(34), FlatStyle = FlatStyle.Flat,
-                    BackColor = atw, ForeColor = fg,
+                    BackColor = back, ForeColor = fg,
                     Font = new System.Drawing.Font("Segoe UI", 9f, txt == "OK" ? FontStyle.Bold : FontStyle.Regular),
                     Cursor = Cursors.Hand,
                     FlatAppearance = { BorderColor = border,
                         MouseOverBackColor = System.Drawing.Color.FromArgb(
-                            Math.Min(atw.R + 14, 255), Math.Min(atw.G + 10, 255),
-                            Math.Min(atw.B + 4, 255)) }
+                            Math.Min(back.R + 14, 255), Math.Min(back.G + 10, 255),
+                            Math.Min(back.B + 4, 255)) }
                 };
             }
 
@@ -644,11 +644,11 @@ namespace ExportSolidPlugin.Palette
                 // Prefer attaching to the right of parent
                 var screen = Screen.FromPoint(new Point(ownerBounds.Right, ownerBounds.Top));
                 var wa = screen.WorkingArea;
-                int X = ownerBounds.Right + Width <= wa.Right
+                int x = ownerBounds.Right + Width <= wa.Right
                     ? ownerBounds.Right
                     : ownerBounds.Left - Width;
 
-                Location = new Point(X, ownerBounds.Top);
+                Location = new Point(x, ownerBounds.Top);
             }
             catch { }
         }
@@ -675,7 +675,7 @@ namespace ExportSolidPlugin.Palette
             try
             {
                 if (Owner != null && Owner.IsHandleCreated)
-                    NativeMethods2.EnableWindow(Owner.Handle, true);
+                    NativeMethods.EnableWindow(Owner.Handle, true);
             }
             catch { }
         }
@@ -707,7 +707,7 @@ namespace ExportSolidPlugin.Palette
         }
 
         // Keep Palette/main UI enabled while CodePicker is open.
-        private static class NativeMethods2
+        private static class NativeMethods
         {
             [DllImport("user32.dll", EntryPoint = "EnableWindow")]
             internal static extern bool EnableWindow(IntPtr hWnd, bool enable);
