@@ -9,7 +9,7 @@ using System.Windows.Forms;
 namespace ExportSolidPlugin.Palette
 {
     // =========================================================
-    // CODES PICKER  v2 — BricsCAD Layers panel style
+    // CODES PICKER — BricsCAD Layers panel style
     // DPI: all base px values scaled by screen DPI via Sc()
     // =========================================================
     internal class CodesPickerDialog : Form
@@ -231,12 +231,12 @@ namespace ExportSolidPlugin.Palette
                 {
                     var sf = new StringFormat { Alignment=StringAlignment.Center, LineAlignment=StringAlignment.Center };
                     g.DrawString("≡", new Font("Segoe UI",18f,FontStyle.Bold), gb,
-                        (RectangleF)r, sf);
+                        r, sf);
                 }
             };
 
-            header.Paint += (s2, e2) => {
-                var g = e2.Graphics;
+            header.Paint += (s, e) => {
+                var g = e.Graphics;
                 g.SmoothingMode = SmoothingMode.AntiAlias;
                 int textX = Sc(16)+iconBadge.Width + Sc(12);
                 int textW = header.Width - textX - Sc(44);
@@ -315,26 +315,26 @@ namespace ExportSolidPlugin.Palette
                 };
                 b.FlatAppearance.BorderSize = 0;
                 b.FlatAppearance.MouseOverBackColor = Color.FromArgb(22,18,6);
-                bool _hover = false, _pressed = false;
+                bool hover = false, pressed = false;
                 b.Paint += (s,e) =>
                 {
                     var g = e.Graphics;
                     g.SmoothingMode = SmoothingMode.AntiAlias;
                     var r = new Rectangle(0,0,b.Width,b.Height);
-                    using (var bg = new SolidBrush(_pressed?Color.FromArgb(18,14,4):_hover?Color.FromArgb(38,30,8):Color.FromArgb(26,21,6)))
+                    using (var bg = new SolidBrush(pressed?Color.FromArgb(18,14,4):hover?Color.FromArgb(38,30,8):Color.FromArgb(26,21,6)))
                     using (var path = RoundedPanel.GetRoundRectPath(r,5))
                         g.FillPath(bg, path);
-                    using (var pb = new Pen(Color.FromArgb(_hover?160:80,201,168,76),1f))
+                    using (var pb = new Pen(Color.FromArgb(hover?160:80,201,168,76),1f))
                     using (var path = RoundedPanel.GetRoundRectPath(Rectangle.Inflate(r,-1,-1),5))
                         g.DrawPath(pb, path);
-                    Color tc = _hover ? Gold : Color.FromArgb(170,142,58);
+                    Color tc = hover ? Gold : Color.FromArgb(170,142,58);
                     var sf = new StringFormat{Alignment=StringAlignment.Center,LineAlignment=StringAlignment.Center};
-                    using (var tb = new SolidBrush(tc)) g.DrawString(b.Text, b.Font, tb, (RectangleF)r, sf);
+                    using (var tb = new SolidBrush(tc)) g.DrawString(b.Text, b.Font, tb, r, sf);
                 };
-                b.MouseEnter += (s,e) => { _hover=true;  b.Invalidate(); };
-                b.MouseLeave += (s,e) => { _hover=false; _pressed=false; b.Invalidate(); };
-                b.MouseDown  += (s,e) => { _pressed=true; b.Invalidate(); };
-                b.MouseUp    += (s,e) => { _pressed=false; b.Invalidate(); };
+                b.MouseEnter += (s,e) => { hover=true;  b.Invalidate(); };
+                b.MouseLeave += (s,e) => { hover=false; pressed=false; b.Invalidate(); };
+                b.MouseDown  += (s,e) => { pressed=true; b.Invalidate(); };
+                b.MouseUp    += (s,e) => { pressed=false; b.Invalidate(); };
                 return b;
             }
             var btnAll  = MakeAllNoneBtn("SELECT ALL", "☑");
@@ -430,7 +430,7 @@ namespace ExportSolidPlugin.Palette
             listBorderPanel.Controls.Add(_lv);
             rootLayout.Controls.Add(listBorderPanel, 0, 3);
 
-            // ── تغییر ۱: hide default header — draw nothing, ensures 0 height header ──
+            // ── hide default header — draw nothing, ensures 0 height header ──
             _lv.DrawColumnHeader += (s, e) => { e.DrawDefault = false; };
 
             // ── DrawItem: هیچ — DrawSubItem همه چیز را می‌کشد ──
@@ -644,11 +644,11 @@ namespace ExportSolidPlugin.Palette
 
             void RepositionBtns()
             {
-                int under = Sc(3);
-                int H     = bottom.Height - under;
+                int topGap = Sc(3);
+                int usableH = bottom.Height - topGap;
                 // هر دکمه توسط DPI مقیاس‌پذیر جداگانه set می‌شود
                 int bh  = _ok.Height;
-                int okTop = under + (H - bh) / 2;
+                int okTop = topGap + (usableH - bh) / 2;
                 int cW  = _cancel.Width, kW = _ok.Width, gap = Sc(8), pad = Sc(12);
                 _ok.Location     = new Point(bottom.Width - kW - pad,  okTop);
                 _cancel.Location = new Point(_ok.Left - cW - gap,      okTop);
@@ -699,12 +699,12 @@ namespace ExportSolidPlugin.Palette
             {
                 using (var path = new GraphicsPath())
                 {
-                    int r2 = Sc(12);
+                    int r = Sc(12);
                     int w = Width, h = Height;
-                    path.AddArc(0, 0, r2 * 2, r2 * 2, 180, 90);
-                    path.AddArc(w - r2 * 2, 0, r2 * 2, r2 * 2, 270, 90);
-                    path.AddArc(w - r2 * 2, h - r2 * 2, r2 * 2, r2 * 2, 0, 90);
-                    path.AddArc(0, h - r2 * 2, r2 * 2, r2 * 2, 90, 90);
+                    path.AddArc(0, 0, r * 2, r * 2, 180, 90);
+                    path.AddArc(w - r * 2, 0, r * 2, r * 2, 270, 90);
+                    path.AddArc(w - r * 2, h - r * 2, r * 2, r * 2, 0, 90);
+                    path.AddArc(0, h - r * 2, r * 2, r * 2, 90, 90);
                     path.CloseFigure();
                     Region = new Region(path);
                 }
@@ -741,10 +741,10 @@ namespace ExportSolidPlugin.Palette
         {
             filter = (filter ?? "").Trim();
             var checkedNow = GetCheckedCodes();
-            var list = string.IsNullOrEmpty(filter) ? _allCodes
+            var filtered = string.IsNullOrEmpty(filter) ? _allCodes
                        : _allCodes.Where(c => c != null && c.IndexOf(filter, StringComparison.OrdinalIgnoreCase) >= 0).ToArray();
-            _hiddenChecked = new HashSet<string>(checkedNow.Except(list, StringComparer.OrdinalIgnoreCase), StringComparer.OrdinalIgnoreCase);
-            LoadItems(list, checkedNow);
+            _hiddenChecked = new HashSet<string>(checkedNow.Except(filtered, StringComparer.OrdinalIgnoreCase), StringComparer.OrdinalIgnoreCase);
+            LoadItems(filtered, checkedNow);
         }
 
         private void AutoSizeColumns()
