@@ -56,7 +56,7 @@ namespace ExportSolidPlugin.Palette
                 {
                     using (var g = System.Drawing.Graphics.FromHwnd(IntPtr.Zero))
                     {
-                        return (int)Math.Round((double)(CHK_SIZE_BASE * g.DpiX / 96f));
+                        return (int)Math.Round(CHK_SIZE_BASE * g.DpiX / 96f);
                     }
                 }
                 catch
@@ -134,16 +134,16 @@ namespace ExportSolidPlugin.Palette
             _scrollY = 0;
             _userModifiedDepthRows.Clear();
 
-            int even = 0;
+            int index = 0;
             foreach (var s in surfaces.OrderBy(x => x.DisplayName))
             {
                 _rows.Add(new RowData
                 {
                     Surface    = s,
-                    IsEven     = (even % 2 == 0),
+                    IsEven     = (index % 2 == 0),
                     IsSelected = s.Selected
                 });
-                even++;
+                index++;
             }
             RecalcLayout();
             Invalidate();
@@ -277,13 +277,12 @@ namespace ExportSolidPlugin.Palette
 
         private Rectangle GlobalDepthBounds()
         {
-            int depthPad = 4;
             int pad = 3;
-            int w   = Width - depthPad * 2;
+            int w   = Width - DEPTH_PAD * 2;
             int rh  = HEADER_H - pad * 2;
             int colW = 88;
 
-            return new Rectangle(depthPad + w - colW + (colW - DEPTH_W) / 2, pad + 4, DEPTH_W, rh - 8);
+            return new Rectangle(DEPTH_PAD + w - colW + (colW - DEPTH_W) / 2, pad + 4, DEPTH_W, rh - 8);
         }
 
         private Rectangle DepthBoxBounds(int ri)
@@ -324,16 +323,16 @@ namespace ExportSolidPlugin.Palette
             bool isHeaderRow = (e.Y < HEADER_H);
             bool hAll        = isHeaderRow && AllChkBounds().Contains(e.X, e.Y);
             bool hGlobal     = isHeaderRow && GlobalDepthBounds().Contains(e.X, e.Y);
-            int  hr          = isHeaderRow ? -1 : HitRow(e.Y);
-            bool hc          = hr >= 0 && HitChk(hr, e.X, e.Y);
+            int  hRow        = isHeaderRow ? -1 : HitRow(e.Y);
+            bool hChk        = hRow >= 0 && HitChk(hRow, e.X, e.Y);
 
-            if (hAll != _hoverAllChk || hr != _hoverRow || hc != _hoverChk || hGlobal != _hoverGlobalDepth)
+            if (hAll != _hoverAllChk || hRow != _hoverRow || hChk != _hoverChk || hGlobal != _hoverGlobalDepth)
             {
                 _hoverAllChk     = hAll;
                 _hoverGlobalDepth = hGlobal;
-                _hoverRow        = hr;
-                _hoverChk        = hc;
-                Cursor = (hAll || hc || hGlobal) ? Cursors.Hand : Cursors.Default;
+                _hoverRow        = hRow;
+                _hoverChk        = hChk;
+                Cursor = (hAll || hChk || hGlobal) ? Cursors.Hand : Cursors.Default;
 
                 if (hGlobal)
                     _tooltip?.SetToolTip(this, "Set depth for all surfaces");
@@ -612,18 +611,18 @@ namespace ExportSolidPlugin.Palette
             using (var bp = new Pen(Color.FromArgb(140, 201, 168, 76), 1.5f))
                 g.DrawPath(bp, hbt);
 
-            int rowW = CheckColW;
-            int nameX = rx + rowW + 6;
+            int chkColW = CheckColW;
+            int nameX = rx + chkColW + 6;
             int depthW = 88;
             int colX = rx + rw - depthW;
             int nameW = colX - nameX - 4;
 
-            int cbX = rx + (rowW - CHK_SIZE) / 2;
+            int cbX = rx + (chkColW - CHK_SIZE) / 2;
             int cbY = ry + (rh - CHK_SIZE) / 2;
             DrawCheckboxAt(g, new Rectangle(cbX, cbY, CHK_SIZE, CHK_SIZE), _allChecked, _hoverAllChk);
 
             using (var sep = new Pen(Color.FromArgb(180, 255, 255, 255), 1f))
-                g.DrawLine(sep, rx + rowW, ry + 6, rx + rowW, ry + rh - 6);
+                g.DrawLine(sep, rx + chkColW, ry + 6, rx + chkColW, ry + rh - 6);
 
             var sfL = new StringFormat { Alignment = StringAlignment.Near, LineAlignment = StringAlignment.Center };
             var sfC = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
@@ -678,13 +677,13 @@ namespace ExportSolidPlugin.Palette
             int ry = sy + 3;
             int w  = Width - DEPTH_PAD * 2;
             int rh = row.Bounds.Height;
-            int rh2 = rh - 6;
+            int cardH = rh - 6;
 
-            using (var path = RoundedPanel.GetRoundRectPath(new Rectangle(rx, ry, w, rh2), 10))
+            using (var path = RoundedPanel.GetRoundRectPath(new Rectangle(rx, ry, w, cardH), 10))
             using (var cardBrush = new SolidBrush(row.IsEven ? Color.FromArgb(240, 240, 245) : Color.FromArgb(20, 20, 26)))
                 g.FillPath(cardBrush, path);
 
-            using (var path = RoundedPanel.GetRoundRectPath(new Rectangle(rx + 1, ry + 1, w - 2, rh2 - 2), 10))
+            using (var path = RoundedPanel.GetRoundRectPath(new Rectangle(rx + 1, ry + 1, w - 2, cardH - 2), 10))
             {
                 if (isSelected)
                 {
@@ -703,18 +702,18 @@ namespace ExportSolidPlugin.Palette
                 }
             }
 
-            int rowW   = CheckColW;
-            int nameX  = rx + rowW + 6;
+            int chkColW = CheckColW;
+            int nameX  = rx + chkColW + 6;
             int depthW = 88;
             int colX   = rx + w - depthW;
             int nameW  = colX - nameX - 4;
 
-            int cbX = rx + (rowW - CHK_SIZE) / 2;
+            int cbX = rx + (chkColW - CHK_SIZE) / 2;
             int cbY = sy + (rh - CHK_SIZE) / 2;
             DrawCheckboxAt(g, new Rectangle(cbX, cbY, CHK_SIZE, CHK_SIZE), row.IsSelected, isHover && _hoverChk);
 
             using (var sep = new Pen(row.IsEven ? Color.FromArgb(180, 0, 0, 0) : Color.FromArgb(180, 255, 255, 255), 1f))
-                g.DrawLine(sep, rx + rowW, ry + 6, rx + rowW, ry + rh2 - 6);
+                g.DrawLine(sep, rx + chkColW, ry + 6, rx + chkColW, ry + cardH - 6);
 
             var nameColor = row.IsEven ? Color.FromArgb(30, 30, 38) : Color.FromArgb(235, 235, 242);
             
@@ -743,7 +742,7 @@ namespace ExportSolidPlugin.Palette
             }
 
             int depthX = colX + (depthW - DEPTH_W) / 2;
-            var db = new Rectangle(depthX, ry + 4, DEPTH_W, rh2 - 8);
+            var db = new Rectangle(depthX, ry + 4, DEPTH_W, cardH - 8);
             bool isEditing = (_activeDepthRow == ri);
 
             using (var path = RoundedPanel.GetRoundRectPath(db, 8))
