@@ -52,10 +52,10 @@ namespace ExportSolidPlugin.Services
                 Log($"[AttachMissing] effectiveDefs={effectiveDefs.Count}");
                 if (effectiveDefs.Count == 0) return;
 
-                Type t = GetPsServType();
-                MethodInfo getM = GetGetPropertySetsMethod(t);
-                MethodInfo addM = GetAddPropertySetMethod(t);
-                if (t == null || getM == null || addM == null)
+                Type psServType = GetPsServType();
+                MethodInfo getPropertySetsMethod = GetGetPropertySetsMethod(psServType);
+                MethodInfo addMethod = GetAddPropertySetMethod(psServType);
+                if (psServType == null || getPropertySetsMethod == null || addMethod == null)
                 {
                     Log("[AttachMissing] PropertyDataServices methods not found");
                     return;
@@ -69,20 +69,20 @@ namespace ExportSolidPlugin.Services
                 Dictionary<string, Dictionary<string, object>> sourceValues =
                     ReadPropertySetValuesFromObject(sourceCorridor, effectiveDefs);
 
-                using (Transaction trT = targetDb.TransactionManager.StartTransaction())
+                using (Transaction targetTr = targetDb.TransactionManager.StartTransaction())
                 {
                     Dictionary<long, string> targetDefNames =
-                        ReadTargetPropertySetDefinitionNamesInTransaction(trT, targetDb);
+                        ReadTargetPropertySetDefinitionNamesInTransaction(targetTr, targetDb);
 
                     foreach (ObjectId solidId in solidIds)
                     {
                         try
                         {
-                            Entity solid = trT.GetObject(solidId, OpenMode.ForWrite) as Entity;
+                            Entity solid = targetTr.GetObject(solidId, OpenMode.ForWrite) as Entity;
                             if (solid == null || solid.IsErased) continue;
 
                             Dictionary<string, ObjectId> attachedByName =
-                                ReadAttachedPropertySetInstanceIdsByName(trT, solid, getM, targetDefNames);
+                                ReadAttachedPropertySetInstanceIdsByName(targetTr, solid, getPropertySetsMethod, targetDefNames);
 
                             foreach (PropertySetDefinitionItem def in effectiveDefs)
                             {
@@ -95,7 +95,7 @@ namespace ExportSolidPlugin.Services
                                 {
                                     try
                                     {
-                                        addM.Invoke(null, new object[] { solid, defId });
+                                        addMethod.Invoke(null, new object[] { solid, defId });
                                         Log($"  Attached [{psName}] to solid {solidId.Handle}");
                                     }
                                     catch (Exception exAdd)
@@ -105,7 +105,7 @@ namespace ExportSolidPlugin.Services
                                 }
 
                                 // Re-read ids after attach attempt
-                                attachedByName = ReadAttachedPropertySetInstanceIdsByName(trT, solid, getM, targetDefNames);
+                                attachedByName = ReadAttachedPropertySetInstanceIdsByName(targetTr, solid, getPropertySetsMethod, targetDefNames);
 
                                 if (!attachedByName.TryGetValue(psName, out ObjectId psInstId) || psInstId.IsNull)
                                 {
@@ -113,7 +113,7 @@ namespace ExportSolidPlugin.Services
                                     continue;
                                 }
 
-                                DBObject psInst = trT.GetObject(psInstId, OpenMode.ForWrite, false);
+                                DBObject psInst = targetTr.GetObject(psInstId, OpenMode.ForWrite, false);
                                 if (psInst == null) continue;
 
                                 if (!sourceValues.TryGetValue(psName, out Dictionary<string, object> values) || values == null)
@@ -132,10 +132,10 @@ namespace ExportSolidPlugin.Services
                                 {
                                     string propName = (prop?.Name ?? "").Trim();
                                     if (string.IsNullOrWhiteSpace(propName)) continue;
-                                    if (!values.TryGetValue(propName, out object oldValue)) continue;
+                                    if (!values.TryGetValue(propName, out object sourceValue)) continue;
 
-                                    bool ok = TryWritePropertyValue(psInst, propName, oldValue);
-                                    Log($"    Write [{psName}] / [{propName}] = [{oldValue}] -> {(ok ? "OK" : "FAIL")}");
+                                    bool ok = TryWritePropertyValue(psInst, propName, sourceValue);
+                                    Log($"    Write [{psName}] / [{propName}] = [{sourceValue}] -> {(ok ? "OK" : "FAIL")}");
                                 }
                             }
                         }
@@ -145,7 +145,7 @@ namespace ExportSolidPlugin.Services
                         }
                     }
 
-                    trT.Commit();
+                    targetTr.Commit();
                 }
             }
             catch (Exception ex)
@@ -286,10 +286,10 @@ namespace ExportSolidPlugin.Services
                             }
 
                             // Final safety pass
-                            ObjectIdCollection? psInstIds2 = getPropertySetsMethod.Invoke(null, new object[] { solid }) as ObjectIdCollection;
-                            if (psInstIds2 != null && psInstIds2.Count > 0 && keepDefs.Count > 0)
+                            ObjectIdCollection? remainingPsInstIds = getPropertySetsMethod.Invoke(null, new object[] { solid }) as ObjectIdCollection;
+                            if (remainingPsInstIds != null && remainingPsInstIds.Count > 0 && keepDefs.Count > 0)
                             {
-                                foreach (ObjectId psInstId in psInstIds2)
+                                foreach (ObjectId psInstId in remainingPsInstIds)
                                 {
                                     try
                                     {
@@ -830,9 +830,9 @@ namespace ExportSolidPlugin.Services
                             Log($"      fallback erase OK: {psInstId.Handle}");
                         }
                     }
-                    catch (Exception exEr)
+                    catch (Exception exErase)
                     {
-                        Log($"      fallback erase FAIL: {psInstId.Handle} -> {exEr.Message}");
+                        Log($"      fallback erase FAIL: {psInstId.Handle} -> {exErase.Message}");
                     }
                 }
             }
@@ -1027,7 +1027,7 @@ namespace ExportSolidPlugin.Services
 
                         if (val is PropertySetDefinition psd)
                         {
-                            defId = ((DBObject)psd).ObjectId;
+                            defId = psd.ObjectId;
                             defName = psd.Name ?? "";
                             return !defId.IsNull || !string.IsNullOrWhiteSpace(defName);
                         }
