@@ -26,7 +26,7 @@ namespace ExportSolidPlugin.Services
 
             var mergeSnapshot = DeepCloneExportedSolids(exportedSolids);
 
-            // Step 1 - Build merge groups using HashSet anti-duplication and preserve lineage.
+            // Build merge groups using HashSet anti-duplication and preserve lineage.
             var mergeGroups = BuildMergeGroups(exportedSolids, mode);
             if (mergeGroups.Count == 0)
                 return;
