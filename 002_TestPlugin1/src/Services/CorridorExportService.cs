@@ -64,7 +64,7 @@ namespace ExportSolidPlugin.Services
                 _layerService.ApplyLayers(
                     targetDb,
                     exportedSolids,
-                    (CorridorLayerMode)(_state?.CorridorLayerMode ?? 0),
+                    _state?.CorridorLayerMode ?? 0,
                     originalLayers);
 
                 if (blockMode != BlockMode.NoBlock)
