@@ -47,11 +47,11 @@ namespace ExportSolidPlugin.Services
 
             foreach (var cItem in corridors)
             {
-                Autodesk.AutoCAD.DatabaseServices.ObjectId cId = GetObjectIdFromHandle(db, cItem.ObjectIdHandle);
-                if (cId.IsNull)
+                Autodesk.AutoCAD.DatabaseServices.ObjectId corridorId = GetObjectIdFromHandle(db, cItem.ObjectIdHandle);
+                if (corridorId.IsNull)
                     continue;
 
-                if (tr.GetObject(cId, OpenMode.ForRead) is not Autodesk.Civil.DatabaseServices.Corridor corridor)
+                if (tr.GetObject(corridorId, OpenMode.ForRead) is not Autodesk.Civil.DatabaseServices.Corridor corridor)
                     continue;
 
                 progressWindow?.AddCorridorNode(cItem.DisplayName);
@@ -237,8 +237,8 @@ namespace ExportSolidPlugin.Services
 
             try
             {
-                long h = Convert.ToInt64(handleStr, 16);
-                return db.GetObjectId(false, new Handle(h), 0);
+                long handleValue = Convert.ToInt64(handleStr, 16);
+                return db.GetObjectId(false, new Handle(handleValue), 0);
             }
             catch
             {
