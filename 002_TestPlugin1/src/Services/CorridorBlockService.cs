@@ -57,10 +57,10 @@ namespace ExportSolidPlugin.Services
         {
             foreach (var corridor in corridors)
             {
-                if (!exportedSolids.TryGetValue(corridor.DisplayName, out var dict) || dict == null)
+                if (!exportedSolids.TryGetValue(corridor.DisplayName, out var codeDict) || codeDict == null)
                     continue;
 
-                var ids = CollectAllIds(dict);
+                var ids = CollectAllIds(codeDict);
                 if (ids.Count == 0)
                     continue;
 
@@ -79,16 +79,16 @@ namespace ExportSolidPlugin.Services
         {
             foreach (var corridor in corridors)
             {
-                if (!exportedSolids.TryGetValue(corridor.DisplayName, out var dict) || dict == null)
+                if (!exportedSolids.TryGetValue(corridor.DisplayName, out var codeDict) || codeDict == null)
                     continue;
 
                 string mainBlockName = UniqueBlockName(
                     bt,
                     NameSanitizer.Clean(corridor.DisplayName, "Block"));
 
-                var nestedRefIds = new List<ObjectId>();
+                var codeBlockIds = new List<ObjectId>();
 
-                foreach (var kv in dict)
+                foreach (var kv in codeDict)
                 {
                     string code = kv.Key;
                     var ids = CleanIds(kv.Value);
@@ -115,10 +115,10 @@ namespace ExportSolidPlugin.Services
                         continue;
                     }
 
-                    nestedRefIds.Add(innerBtrId);
+                    codeBlockIds.Add(innerBtrId);
                 }
 
-                if (nestedRefIds.Count == 0)
+                if (codeBlockIds.Count == 0)
                     continue;
 
                 var outerBtr = new BlockTableRecord
@@ -130,9 +130,9 @@ namespace ExportSolidPlugin.Services
                 var outerBtrId = bt.Add(outerBtr);
                 tr.AddNewlyCreatedDBObject(outerBtr, true);
 
-                for (int i = 0; i < nestedRefIds.Count; i++)
+                for (int i = 0; i < codeBlockIds.Count; i++)
                 {
-                    var innerRef = new BlockReference(Point3d.Origin, nestedRefIds[i]);
+                    var innerRef = new BlockReference(Point3d.Origin, codeBlockIds[i]);
                     outerBtr.AppendEntity(innerRef);
                     tr.AddNewlyCreatedDBObject(innerRef, true);
                 }
@@ -368,14 +368,14 @@ namespace ExportSolidPlugin.Services
                 if (corridorDict == null)
                     continue;
 
-                foreach (var codeDict in corridorDict.Values)
+                foreach (var codeIds in corridorDict.Values)
                 {
-                    if (codeDict == null)
+                    if (codeIds == null)
                         continue;
 
-                    for (int i = 0; i < codeDict.Count; i++)
+                    for (int i = 0; i < codeIds.Count; i++)
                     {
-                        var id = codeDict[i];
+                        var id = codeIds[i];
                         if (!id.IsNull)
                             set.Add(id);
                     }
