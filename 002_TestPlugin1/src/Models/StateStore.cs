@@ -77,13 +77,13 @@ namespace ExportSolidPlugin.Models
             _surfaceLocalDepthText.Clear();
         }
 
-        private static string[] EnsureLen5(string[] arr)
+        private static string[] PadToFiveCodeSlots(string[] codes)
         {
-            var src = arr ?? new string[0];
-            if (src.Length == 5) return src;
-            var outArr = new string[5];
-            for (int i = 0; i < 5; i++) outArr[i] = i < src.Length ? (src[i] ?? "") : "";
-            return outArr;
+            var source = codes ?? new string[0];
+            if (source.Length == 5) return source;
+            var padded = new string[5];
+            for (int i = 0; i < 5; i++) padded[i] = i < source.Length ? (source[i] ?? "") : "";
+            return padded;
         }
 
         public bool HasAnyLocalCode(string[] arr)
@@ -101,12 +101,12 @@ namespace ExportSolidPlugin.Models
 
         public string[] GetCorridorLocalCodes5OrEmpty(string handle, string[] corridorLocalCodesField)
         {
-            if (corridorLocalCodesField != null) return EnsureLen5(corridorLocalCodesField);
+            if (corridorLocalCodesField != null) return PadToFiveCodeSlots(corridorLocalCodesField);
 
             if (!string.IsNullOrWhiteSpace(handle) &&
                 _corridorLocalCodes.TryGetValue(handle, out var old))
             {
-                return EnsureLen5(old);
+                return PadToFiveCodeSlots(old);
             }
             return new string[5];
         }
@@ -120,15 +120,15 @@ namespace ExportSolidPlugin.Models
                 if (_corridorSelected.TryGetValue(c.ObjectIdHandle, out var sel))  c.Selected = sel;
 
                 if (_corridorLocalCodes.TryGetValue(c.ObjectIdHandle, out var lc))
-                    c.LocalCodes = EnsureLen5(lc);
+                    c.LocalCodes = PadToFiveCodeSlots(lc);
                 else
                     c.LocalCodes = new string[5];
 
                 // Compute the cached display codes once here: local codes if any,
                 // otherwise the first 5 global codes.
                 string[] chosen = HasAnyLocalCode(c.LocalCodes)
-                    ? EnsureLen5(c.LocalCodes)
-                    : EnsureLen5((GlobalCodes ?? new string[0]).Take(5).ToArray());
+                    ? PadToFiveCodeSlots(c.LocalCodes)
+                    : PadToFiveCodeSlots((GlobalCodes ?? new string[0]).Take(5).ToArray());
                 c.CachedDisplayCodes = chosen.Take(5).ToArray();
             }
             CleanupRemovedCorridors();
@@ -148,7 +148,7 @@ namespace ExportSolidPlugin.Models
         // ---------------- Per-item setters ----------------
         public void SetCorridorSelected(string handle, bool selected)   => _corridorSelected[handle] = selected;
         public void SetSurfaceSelected (string handle, bool selected)   => _surfaceSelected[handle]  = selected;
-        public void SetCorridorLocalCodes(string handle, string[] codes) => _corridorLocalCodes[handle] = EnsureLen5(codes);
+        public void SetCorridorLocalCodes(string handle, string[] codes) => _corridorLocalCodes[handle] = PadToFiveCodeSlots(codes);
         public void SetSurfaceLocalDepthText(string handle, string text)  => _surfaceLocalDepthText[handle] = text;
 
         // ---------------- Bulk selection ops ----------------
