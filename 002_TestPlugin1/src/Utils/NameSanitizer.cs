@@ -13,15 +13,14 @@ public static class NameSanitizer
         {
             return fallback;
         }
-        string bad = new string(name.Select((char ch) => Invalid.Contains(ch) ? '_' : ch).ToArray()).Trim();
-        return string.IsNullOrWhiteSpace(bad) ? fallback : bad;
+        string cleaned = new string(name.Select((char ch) => Invalid.Contains(ch) ? '_' : ch).ToArray()).Trim();
+        return string.IsNullOrWhiteSpace(cleaned) ? fallback : cleaned;
     }
 
     public static string CleanFileName(string name, string fallback = "Item")
     {
         string cleaned = Clean(name, fallback);
-        char[] array = Path.GetInvalidFileNameChars();
-        foreach (char ch in array)
+        foreach (char ch in Path.GetInvalidFileNameChars())
         {
             cleaned = cleaned.Replace(ch, '_');
         }
