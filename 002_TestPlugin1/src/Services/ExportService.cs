@@ -125,7 +125,7 @@ namespace ExportSolidPlugin.Services
             win.Opacity = 0;
 
             // Show with the palette as owner.
-            win.Show((System.Windows.Forms.IWin32Window)_ownerPalette);
+            win.Show(_ownerPalette);
             win.Refresh();
 
             // Set visible AFTER Show().
@@ -235,12 +235,12 @@ namespace ExportSolidPlugin.Services
                         _surfaceService.BuildSurfaceSolidsIntoDatabase(doc.Database, surfaces, mode, baseFolder,
                             null, failed, null, win);
 
-                        foreach (var fid in failed)
+                        foreach (var failure in failed)
                         {
-                            try { win?.SetFailureReason(fid.Item2, "Too Many Triangles"); } catch { }
+                            try { win?.SetFailureReason(failure.Item2, "Too Many Triangles"); } catch { }
                             failedRoute.Add(new FailedSurfaceInfo
                             {
-                                SurfaceId = fid.Item1, DisplayName = fid.Item2, DepthSigned = fid.Item3,
+                                SurfaceId = failure.Item1, DisplayName = failure.Item2, DepthSigned = failure.Item3,
                                 Reason = "Too Many Triangles", SuggestedOutPath = null
                             });
                         }
@@ -326,7 +326,7 @@ namespace ExportSolidPlugin.Services
         }
 
         public void ExportSurfaceAsSolid(Database srcDb, FailedSurfaceInfo info,
-                                          string outPath, double gridSize = 400,
+                                          string outPath, double gridSize = ExportSolidPlugin.Services.Surface.TileGridBuilder.DefaultGridSize,
                                           ExportProgressWindow existingWin = null)
         {
             var win = existingWin ?? _currentProgressWindow;
@@ -346,7 +346,7 @@ namespace ExportSolidPlugin.Services
         /// per-tile output is a surface rather than a solid.
         /// </summary>
         public void ExportSurfaceAsSurface(Database srcDb, FailedSurfaceInfo info,
-                                            string outPath, double gridSize = 400,
+                                            string outPath, double gridSize = ExportSolidPlugin.Services.Surface.TileGridBuilder.DefaultGridSize,
                                             ExportProgressWindow existingWin = null)
         {
             var win = existingWin ?? _currentProgressWindow;
