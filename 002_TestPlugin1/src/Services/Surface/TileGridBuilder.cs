@@ -256,8 +256,8 @@ namespace ExportSolidPlugin.Services.Surface
 
                                         if (!clonedPolyId.IsNull)
                                         {
-                                            DBObject obj = trOut.GetObject(clonedPolyId, OpenMode.ForWrite);
-                                            Entity ent = obj as Entity;
+                                            DBObject clonedBoundary = trOut.GetObject(clonedPolyId, OpenMode.ForWrite);
+                                            Entity ent = clonedBoundary as Entity;
                                             if (ent != null)
                                             {
                                                 LayerTable lt = (LayerTable)trOut.GetObject(outDb.LayerTableId, OpenMode.ForRead);
@@ -266,7 +266,7 @@ namespace ExportSolidPlugin.Services.Surface
                                                     ent.LayerId = lt[layerName];
                                                 }
                                             }
-                                            var clonedPolyline = obj as Polyline;
+                                            var clonedPolyline = clonedBoundary as Polyline;
                                             if (clonedPolyline != null)
                                             {
                                                 clonedPolyline.Closed = true;
@@ -332,10 +332,10 @@ namespace ExportSolidPlugin.Services.Surface
                                 {
                                     if (!clonedId.IsNull)
                                     {
-                                        DBObject obj = trOut.GetObject(clonedId, OpenMode.ForWrite, false, true);
-                                        if (obj != null && !obj.IsErased)
+                                        DBObject clonedSurface = trOut.GetObject(clonedId, OpenMode.ForWrite, false, true);
+                                        if (clonedSurface != null && !clonedSurface.IsErased)
                                         {
-                                            obj.Erase();
+                                            clonedSurface.Erase();
                                         }
                                     }
                                 }
