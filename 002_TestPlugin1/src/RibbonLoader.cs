@@ -72,27 +72,27 @@ internal static class RibbonLoader
             }
             foreach (RibbonTab tab in ribbon.Tabs)
             {
-                if (tab.Id == "MA_SOLIDS_TAB")
+                if (tab.Id == TAB_ID)
                 {
                     return;
                 }
             }
             RibbonTab newTab = new RibbonTab
             {
-                Id = "MA_SOLIDS_TAB",
-                Title = "BIM SOLID",
+                Id = TAB_ID,
+                Title = TAB_TITLE,
                 IsActive = false
             };
             RibbonPanelSource panelSource = new RibbonPanelSource
             {
-                Id = "MA_SOLIDS_PANEL",
+                Id = PANEL_ID,
                 Title = "BIM SOLID"
             };
             Autodesk.Windows.RibbonButton button = new Autodesk.Windows.RibbonButton
             {
-                Id = "MA_SOLIDS_BTN",
+                Id = BTN_ID,
                 Text = "BIM SOLID",
-                CommandHandler = new RibbonCommandHandler("BIMSOLID"),
+                CommandHandler = new RibbonCommandHandler(CMD_NAME),
                 ShowText = true,
                 ShowImage = true,
                 Size = RibbonItemSize.Large,
@@ -105,7 +105,7 @@ internal static class RibbonLoader
                     Content = "Open the BIM Solid palette"
                 }
             };
-            panelSource.Items.Add((Autodesk.Windows.RibbonItem)button);
+            panelSource.Items.Add(button);
             RibbonPanel newPanel = new RibbonPanel
             {
                 Source = panelSource
@@ -149,18 +149,18 @@ internal static class RibbonLoader
             if (resourceName != null)
             {
                 using Stream stream = assembly.GetManifestResourceStream(resourceName);
-                using Bitmap source2 = new Bitmap(stream);
-                using Bitmap resized2 = new Bitmap(source2, size, size);
-                IntPtr hBitmap2 = resized2.GetHbitmap();
+                using Bitmap original = new Bitmap(stream);
+                using Bitmap resized = new Bitmap(original, size, size);
+                IntPtr hBitmap = resized.GetHbitmap();
                 try
                 {
-                    BitmapSource source3 = System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(hBitmap2, IntPtr.Zero, System.Windows.Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
-                    source3.Freeze();
-                    return source3;
+                    BitmapSource source = System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(hBitmap, IntPtr.Zero, System.Windows.Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
+                    source.Freeze();
+                    return source;
                 }
                 finally
                 {
-                    DeleteObject(hBitmap2);
+                    DeleteObject(hBitmap);
                 }
             }
         }
