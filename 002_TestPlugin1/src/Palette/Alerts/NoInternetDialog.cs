@@ -43,12 +43,12 @@ public sealed class NoInternetDialog : Form
             g.FillRectangle(redAccent, 0, AlertTheme.Sc(14), AlertTheme.Sc(3), header.Height - AlertTheme.Sc(28));
             using var sep = new Pen(Color.FromArgb(55, AlertTheme.Gold.R, AlertTheme.Gold.G, AlertTheme.Gold.B));
             g.DrawLine(sep, 0, header.Height - 1, header.Width, header.Height - 1);
-            using var f1 = new Font("Segoe UI", 13f, FontStyle.Bold);
-            using var b1 = new SolidBrush(AlertTheme.TextMain);
-            g.DrawString("No Internet Connection", f1, b1, new PointF(AlertTheme.Sc(20), AlertTheme.Sc(13)));
-            using var f2 = new Font("Segoe UI", 9f);
-            using var b2 = new SolidBrush(Color.FromArgb(90, 90, 100));
-            g.DrawString("BIM SOLID", f2, b2, new PointF(AlertTheme.Sc(21), AlertTheme.Sc(35)));
+            using var titleFont = new Font("Segoe UI", 13f, FontStyle.Bold);
+            using var titleBrush = new SolidBrush(AlertTheme.TextMain);
+            g.DrawString("No Internet Connection", titleFont, titleBrush, new PointF(AlertTheme.Sc(20), AlertTheme.Sc(13)));
+            using var subFont = new Font("Segoe UI", 9f);
+            using var subBrush = new SolidBrush(Color.FromArgb(90, 90, 100));
+            g.DrawString("BIM SOLID", subFont, subBrush, new PointF(AlertTheme.Sc(21), AlertTheme.Sc(35)));
         };
 
         // ── Content ──
@@ -61,9 +61,9 @@ public sealed class NoInternetDialog : Form
             var g = e.Graphics; g.SmoothingMode = SmoothingMode.AntiAlias; g.PixelOffsetMode = PixelOffsetMode.HighQuality;
             int cx = iconPanel.Width / 2; int cy = iconPanel.Height / 2 + AlertTheme.Sc(6);
             for (int i = 12; i >= 1; i--) { using var ob = new SolidBrush(Color.FromArgb(Math.Max(0,14-i),220,70,55)); g.FillEllipse(ob, cx-AlertTheme.Sc(34)-i, -i, AlertTheme.Sc(22)+i*2, AlertTheme.Sc(22)+i*2); }
-            var wc1 = Color.FromArgb(95,95,110); var wc2 = Color.FromArgb(70,70,82); var wc3 = Color.FromArgb(50,50,60);
+            var outerArcColor = Color.FromArgb(95,95,110); var middleArcColor = Color.FromArgb(70,70,82); var innerArcColor = Color.FromArgb(50,50,60);
             var wifiR = new[] { AlertTheme.Sc(30), AlertTheme.Sc(20), AlertTheme.Sc(11) };
-            var wifiC = new[] { wc1, wc2, wc3 };
+            var wifiC = new[] { outerArcColor, middleArcColor, innerArcColor };
             for (int i = 0; i < 3; i++) { using var pen = new Pen(wifiC[i], AlertTheme.Sc(3)) { StartCap = LineCap.Round, EndCap = LineCap.Round }; g.DrawArc(pen, cx-wifiR[i], cy-wifiR[i], wifiR[i]*2, wifiR[i]*2, 210, 120); }
             using var dot = new SolidBrush(Color.FromArgb(90,90,105)); g.FillEllipse(dot, cx-AlertTheme.Sc(4), cy+AlertTheme.Sc(5), AlertTheme.Sc(8), AlertTheme.Sc(8));
             using var redX = new Pen(Color.FromArgb(230,70,55), 3.5f) { StartCap = LineCap.Round, EndCap = LineCap.Round };
@@ -80,12 +80,12 @@ public sealed class NoInternetDialog : Form
             g.FillPath(ibb, ibp);
             using var ibd = new Pen(Color.FromArgb(35, 35, 42)); g.DrawPath(ibd, ibp);
             using var redBar = new SolidBrush(Color.FromArgb(180, 60, 50)); g.FillRectangle(redBar, 0, AlertTheme.Sc(10), AlertTheme.Sc(3), infoBox.Height - AlertTheme.Sc(20));
-            using var f7 = new Font("Segoe UI", 10f, FontStyle.Bold);
-            using var b7 = new SolidBrush(AlertTheme.TextMain);
-            g.DrawString("Internet Required", f7, b7, new PointF(AlertTheme.Sc(14), AlertTheme.Sc(10)));
-            using var f8 = new Font("Segoe UI", 9f);
-            using var b8 = new SolidBrush(AlertTheme.TextDim);
-            g.DrawString("An active internet connection is required\nto verify your license before exporting.\n\nPlease check your connection and try again.", f8, b8, new RectangleF(AlertTheme.Sc(14), AlertTheme.Sc(32), infoBox.Width - AlertTheme.Sc(24), AlertTheme.Sc(64)));
+            using var headingFont = new Font("Segoe UI", 10f, FontStyle.Bold);
+            using var headingBrush = new SolidBrush(AlertTheme.TextMain);
+            g.DrawString("Internet Required", headingFont, headingBrush, new PointF(AlertTheme.Sc(14), AlertTheme.Sc(10)));
+            using var textFont = new Font("Segoe UI", 9f);
+            using var textBrush = new SolidBrush(AlertTheme.TextDim);
+            g.DrawString("An active internet connection is required\nto verify your license before exporting.\n\nPlease check your connection and try again.", textFont, textBrush, new RectangleF(AlertTheme.Sc(14), AlertTheme.Sc(32), infoBox.Width - AlertTheme.Sc(24), AlertTheme.Sc(64)));
         };
 
         // OK button
