@@ -43,12 +43,12 @@ public sealed class MergeWarningDialog : Form
             g.FillRectangle(accent, 0, AlertTheme.Sc(14), AlertTheme.Sc(3), header.Height - AlertTheme.Sc(28));
             using var sep = new Pen(Color.FromArgb(55, AlertTheme.Gold.R, AlertTheme.Gold.G, AlertTheme.Gold.B));
             g.DrawLine(sep, 0, header.Height - 1, header.Width, header.Height - 1);
-            using var f1 = new Font("Segoe UI", 13f, FontStyle.Bold);
-            using var b1 = new SolidBrush(AlertTheme.TextMain);
-            g.DrawString("Merge Failed", f1, b1, new PointF(AlertTheme.Sc(20), AlertTheme.Sc(13)));
-            using var f2 = new Font("Segoe UI", 9f);
-            using var b2 = new SolidBrush(Color.FromArgb(90, 90, 100));
-            g.DrawString("BIM SOLID", f2, b2, new PointF(AlertTheme.Sc(21), AlertTheme.Sc(35)));
+            using var titleFont = new Font("Segoe UI", 13f, FontStyle.Bold);
+            using var titleBrush = new SolidBrush(AlertTheme.TextMain);
+            g.DrawString("Merge Failed", titleFont, titleBrush, new PointF(AlertTheme.Sc(20), AlertTheme.Sc(13)));
+            using var subFont = new Font("Segoe UI", 9f);
+            using var subBrush = new SolidBrush(Color.FromArgb(90, 90, 100));
+            g.DrawString("BIM SOLID", subFont, subBrush, new PointF(AlertTheme.Sc(21), AlertTheme.Sc(35)));
         };
 
         // ── Content ──
@@ -63,12 +63,12 @@ public sealed class MergeWarningDialog : Form
             g.FillPath(ibb, ibp);
             using var ibd = new Pen(Color.FromArgb(35, 35, 42)); g.DrawPath(ibd, ibp);
             using var bar = new SolidBrush(Color.FromArgb(220, 160, 60)); g.FillRectangle(bar, 0, AlertTheme.Sc(10), AlertTheme.Sc(3), infoBox.Height - AlertTheme.Sc(20));
-            using var f7 = new Font("Segoe UI", 10f, FontStyle.Bold);
-            using var b7 = new SolidBrush(AlertTheme.TextMain);
-            g.DrawString("A solid union failed", f7, b7, new PointF(AlertTheme.Sc(14), AlertTheme.Sc(10)));
-            using var f8 = new Font("Segoe UI", 9f);
-            using var b8 = new SolidBrush(AlertTheme.TextDim);
-            g.DrawString("Some solids could not be merged together.\n\nContinue: keep merging and list each failed\nunion in the progress window.\nCancel merge: export the solids unmerged.", f8, b8, new RectangleF(AlertTheme.Sc(14), AlertTheme.Sc(32), infoBox.Width - AlertTheme.Sc(24), AlertTheme.Sc(96)));
+            using var headingFont = new Font("Segoe UI", 10f, FontStyle.Bold);
+            using var headingBrush = new SolidBrush(AlertTheme.TextMain);
+            g.DrawString("A solid union failed", headingFont, headingBrush, new PointF(AlertTheme.Sc(14), AlertTheme.Sc(10)));
+            using var textFont = new Font("Segoe UI", 9f);
+            using var textBrush = new SolidBrush(AlertTheme.TextDim);
+            g.DrawString("Some solids could not be merged together.\n\nContinue: keep merging and list each failed\nunion in the progress window.\nCancel merge: export the solids unmerged.", textFont, textBrush, new RectangleF(AlertTheme.Sc(14), AlertTheme.Sc(32), infoBox.Width - AlertTheme.Sc(24), AlertTheme.Sc(96)));
         };
 
         int bw = (W - AlertTheme.Sc(38)) / 2;
