@@ -106,24 +106,24 @@ namespace ExportSolidPlugin.Palette.Alerts
                     using var gp = AlertTheme.RoundRect(new Rectangle(tagRect.X - i, tagRect.Y - i, tagRect.Width + i * 2, tagRect.Height + i * 2), AlertTheme.Sc(10) + i);
                     g.FillPath(glow, gp);
                 }
-                using (var body = new LinearGradientBrush(tagRect, Color.FromArgb(34, 34, 42), Color.FromArgb(12, 12, 16), LinearGradientMode.Vertical))
+                using (var tagFill = new LinearGradientBrush(tagRect, Color.FromArgb(34, 34, 42), Color.FromArgb(12, 12, 16), LinearGradientMode.Vertical))
                 using (var tag = AlertTheme.RoundRect(tagRect, AlertTheme.Sc(10)))
-                    g.FillPath(body, tag);
+                    g.FillPath(tagFill, tag);
                 using (var border = new Pen(AlertTheme.Gold, AlertTheme.Sc(2))) using (var tag = AlertTheme.RoundRect(tagRect, AlertTheme.Sc(10))) g.DrawPath(border, tag);
                 using (var trial = new Font("Segoe UI", 7.5f, FontStyle.Bold)) using (var b = new SolidBrush(Color.FromArgb(170, AlertTheme.Gold.R, AlertTheme.Gold.G, AlertTheme.Gold.B))) g.DrawString("TRIAL", trial, b, new PointF(tagRect.X + AlertTheme.Sc(8), tagRect.Y + AlertTheme.Sc(6)));
-                using (var num = new Font("Segoe UI", 19, FontStyle.Bold)) using (var b = new SolidBrush(Color.FromArgb(245, 205, 95))) g.DrawString("5", num, b, new RectangleF(tagRect.X + AlertTheme.Sc(8), tagRect.Y + AlertTheme.Sc(14), AlertTheme.Sc(28), AlertTheme.Sc(28)));
+                using (var countFont = new Font("Segoe UI", 19, FontStyle.Bold)) using (var b = new SolidBrush(Color.FromArgb(245, 205, 95))) g.DrawString("5", countFont, b, new RectangleF(tagRect.X + AlertTheme.Sc(8), tagRect.Y + AlertTheme.Sc(14), AlertTheme.Sc(28), AlertTheme.Sc(28)));
                 using (var small = new Font("Segoe UI", 7, FontStyle.Bold)) using (var b = new SolidBrush(Color.FromArgb(120, 120, 135))) g.DrawString("items", small, b, new PointF(tagRect.X + AlertTheme.Sc(32), tagRect.Y + AlertTheme.Sc(28)));
                 int lockW = AlertTheme.Sc(20), lockH = AlertTheme.Sc(16);
                 int lockRight = tagRect.Right - AlertTheme.Sc(8), lockTop = tagRect.Y - AlertTheme.Sc(8);
-                var lockShackle = new Rectangle(lockRight - lockW / 2, lockTop + AlertTheme.Sc(10), lockW, lockH);
+                var lockBody = new Rectangle(lockRight - lockW / 2, lockTop + AlertTheme.Sc(10), lockW, lockH);
                 using (var shackle = new Pen(Color.FromArgb(210, 140, 40), AlertTheme.Sc(3)))
                 {
                     shackle.StartCap = shackle.EndCap = LineCap.Round;
-                    g.DrawArc(shackle, lockShackle.X + AlertTheme.Sc(4), lockShackle.Y - AlertTheme.Sc(11), lockShackle.Width - AlertTheme.Sc(8), AlertTheme.Sc(18), 180, 180);
+                    g.DrawArc(shackle, lockBody.X + AlertTheme.Sc(4), lockBody.Y - AlertTheme.Sc(11), lockBody.Width - AlertTheme.Sc(8), AlertTheme.Sc(18), 180, 180);
                 }
-                using (var fill = new SolidBrush(Color.FromArgb(210, 140, 40))) using (var p = AlertTheme.RoundRect(lockShackle, AlertTheme.Sc(4))) g.FillPath(fill, p);
+                using (var fill = new SolidBrush(Color.FromArgb(210, 140, 40))) using (var p = AlertTheme.RoundRect(lockBody, AlertTheme.Sc(4))) g.FillPath(fill, p);
                 using (var keyhole = new SolidBrush(Color.FromArgb(255, 235, 180)))
-                    g.FillEllipse(keyhole, lockShackle.X + lockShackle.Width / 2 - AlertTheme.Sc(2), lockShackle.Y + AlertTheme.Sc(5), AlertTheme.Sc(4), AlertTheme.Sc(4));
+                    g.FillEllipse(keyhole, lockBody.X + lockBody.Width / 2 - AlertTheme.Sc(2), lockBody.Y + AlertTheme.Sc(5), AlertTheme.Sc(4), AlertTheme.Sc(4));
             };
 
             var info = new Panel
@@ -142,12 +142,12 @@ namespace ExportSolidPlugin.Palette.Alerts
                 g.DrawPath(border, card);
                 using var mark = new SolidBrush(Color.FromArgb(220, 160, 60));
                 g.FillRectangle(mark, 0, AlertTheme.Sc(10), AlertTheme.Sc(3), info.Height - AlertTheme.Sc(20));
-                using var f1 = new Font("Segoe UI", 10, FontStyle.Bold);
-                using var b1 = new SolidBrush(AlertTheme.TextMain);
-                g.DrawString("Trial plan limitations reached", f1, b1, new PointF(AlertTheme.Sc(14), AlertTheme.Sc(10)));
-                using var f2 = new Font("Segoe UI", 9f);
-                using var b2 = new SolidBrush(AlertTheme.TextDim);
-                g.DrawString("Trial version allows selecting only 5 items.\nUpgrade your subscription to unlock\nunlimited export and premium features.", f2, b2, new RectangleF(AlertTheme.Sc(14), AlertTheme.Sc(34), info.Width - AlertTheme.Sc(24), AlertTheme.Sc(58)));
+                using var headingFont = new Font("Segoe UI", 10, FontStyle.Bold);
+                using var headingBrush = new SolidBrush(AlertTheme.TextMain);
+                g.DrawString("Trial plan limitations reached", headingFont, headingBrush, new PointF(AlertTheme.Sc(14), AlertTheme.Sc(10)));
+                using var textFont = new Font("Segoe UI", 9f);
+                using var textBrush = new SolidBrush(AlertTheme.TextDim);
+                g.DrawString("Trial version allows selecting only 5 items.\nUpgrade your subscription to unlock\nunlimited export and premium features.", textFont, textBrush, new RectangleF(AlertTheme.Sc(14), AlertTheme.Sc(34), info.Width - AlertTheme.Sc(24), AlertTheme.Sc(58)));
             };
 
             int buttonsY = AlertTheme.Sc(214);
