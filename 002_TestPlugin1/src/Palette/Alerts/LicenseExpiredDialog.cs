@@ -66,52 +66,52 @@ namespace ExportSolidPlugin.Palette.Alerts
                 g.SmoothingMode = SmoothingMode.AntiAlias;
                 g.PixelOffsetMode = PixelOffsetMode.HighQuality;
                 int cx = iconPanel.Width / 2, cy = iconPanel.Height / 2;
-                int half = AlertTheme.Sc(46), bodyH = AlertTheme.Sc(58);
+                int bodyW = AlertTheme.Sc(46), bodyH = AlertTheme.Sc(58);
                 int top = cy - bodyH / 2, bottom = cy + bodyH / 2;
-                var key = new[]
+                var hourglass = new[]
                 {
-                    new PointF(cx - half / 2, top),
-                    new PointF(cx + half / 2, top),
+                    new PointF(cx - bodyW / 2, top),
+                    new PointF(cx + bodyW / 2, top),
                     new PointF(cx + AlertTheme.Sc(7), cy),
-                    new PointF(cx + half / 2, bottom),
-                    new PointF(cx - half / 2, bottom),
+                    new PointF(cx + bodyW / 2, bottom),
+                    new PointF(cx - bodyW / 2, bottom),
                     new PointF(cx - AlertTheme.Sc(7), cy)
                 };
                 using (var halo = new GraphicsPath())
                 {
-                    halo.AddPolygon(key);
+                    halo.AddPolygon(hourglass);
                     using (var b = new SolidBrush(Color.FromArgb(22, AlertTheme.Gold.R, AlertTheme.Gold.G, AlertTheme.Gold.B)))
                         g.FillPath(b, halo);
                 }
                 using (var path = new GraphicsPath())
                 {
-                    path.AddPolygon(key);
-                    using (var fill = new LinearGradientBrush(new Rectangle(cx - half / 2, top, half, bodyH), Color.FromArgb(34, 34, 42), Color.FromArgb(8, 8, 12), LinearGradientMode.Vertical))
+                    path.AddPolygon(hourglass);
+                    using (var fill = new LinearGradientBrush(new Rectangle(cx - bodyW / 2, top, bodyW, bodyH), Color.FromArgb(34, 34, 42), Color.FromArgb(8, 8, 12), LinearGradientMode.Vertical))
                     using (var pen = new Pen(AlertTheme.Gold, AlertTheme.Sc(2)) { LineJoin = LineJoin.Round })
                     {
                         g.FillPath(fill, path);
                         g.DrawPath(pen, path);
                     }
                 }
-                using (var cap = new LinearGradientBrush(new Rectangle(cx - half / 2 - AlertTheme.Sc(6), top - AlertTheme.Sc(5), half + AlertTheme.Sc(12), AlertTheme.Sc(8)), Color.FromArgb(92, 70, 18), Color.FromArgb(42, 32, 10), LinearGradientMode.Vertical))
-                using (var path = AlertTheme.RoundRect(new Rectangle(cx - half / 2 - AlertTheme.Sc(6), top - AlertTheme.Sc(5), half + AlertTheme.Sc(12), AlertTheme.Sc(8)), AlertTheme.Sc(4)))
+                using (var cap = new LinearGradientBrush(new Rectangle(cx - bodyW / 2 - AlertTheme.Sc(6), top - AlertTheme.Sc(5), bodyW + AlertTheme.Sc(12), AlertTheme.Sc(8)), Color.FromArgb(92, 70, 18), Color.FromArgb(42, 32, 10), LinearGradientMode.Vertical))
+                using (var path = AlertTheme.RoundRect(new Rectangle(cx - bodyW / 2 - AlertTheme.Sc(6), top - AlertTheme.Sc(5), bodyW + AlertTheme.Sc(12), AlertTheme.Sc(8)), AlertTheme.Sc(4)))
                     g.FillPath(cap, path);
-                using (var cap = new LinearGradientBrush(new Rectangle(cx - half / 2 - AlertTheme.Sc(6), bottom - AlertTheme.Sc(3), half + AlertTheme.Sc(12), AlertTheme.Sc(8)), Color.FromArgb(92, 70, 18), Color.FromArgb(42, 32, 10), LinearGradientMode.Vertical))
-                using (var path = AlertTheme.RoundRect(new Rectangle(cx - half / 2 - AlertTheme.Sc(6), bottom - AlertTheme.Sc(3), half + AlertTheme.Sc(12), AlertTheme.Sc(8)), AlertTheme.Sc(4)))
+                using (var cap = new LinearGradientBrush(new Rectangle(cx - bodyW / 2 - AlertTheme.Sc(6), bottom - AlertTheme.Sc(3), bodyW + AlertTheme.Sc(12), AlertTheme.Sc(8)), Color.FromArgb(92, 70, 18), Color.FromArgb(42, 32, 10), LinearGradientMode.Vertical))
+                using (var path = AlertTheme.RoundRect(new Rectangle(cx - bodyW / 2 - AlertTheme.Sc(6), bottom - AlertTheme.Sc(3), bodyW + AlertTheme.Sc(12), AlertTheme.Sc(8)), AlertTheme.Sc(4)))
                     g.FillPath(cap, path);
-                using (var hole = new GraphicsPath())
+                using (var topSand = new GraphicsPath())
                 {
-                    hole.AddPolygon(new[] { new PointF(cx - AlertTheme.Sc(16), top + AlertTheme.Sc(12)), new PointF(cx + AlertTheme.Sc(16), top + AlertTheme.Sc(12)), new PointF(cx + AlertTheme.Sc(5), cy - AlertTheme.Sc(4)), new PointF(cx - AlertTheme.Sc(5), cy - AlertTheme.Sc(4)) });
+                    topSand.AddPolygon(new[] { new PointF(cx - AlertTheme.Sc(16), top + AlertTheme.Sc(12)), new PointF(cx + AlertTheme.Sc(16), top + AlertTheme.Sc(12)), new PointF(cx + AlertTheme.Sc(5), cy - AlertTheme.Sc(4)), new PointF(cx - AlertTheme.Sc(5), cy - AlertTheme.Sc(4)) });
                     using (var hb = new LinearGradientBrush(new Rectangle(cx - AlertTheme.Sc(18), top + AlertTheme.Sc(10), AlertTheme.Sc(36), AlertTheme.Sc(24)), Color.FromArgb(230, 201, 168, 76), Color.FromArgb(120, 90, 25), LinearGradientMode.Vertical))
-                        g.FillPath(hb, hole);
+                        g.FillPath(hb, topSand);
                 }
                 using (var stem = new Pen(Color.FromArgb(230, 201, 168, 76), AlertTheme.Sc(2)) { StartCap = LineCap.Round, EndCap = LineCap.Round })
                     g.DrawLine(stem, cx, cy - AlertTheme.Sc(3), cx, cy + AlertTheme.Sc(16));
-                using (var tooth = new GraphicsPath())
+                using (var bottomSand = new GraphicsPath())
                 {
-                    tooth.AddPolygon(new[] { new PointF(cx, cy + AlertTheme.Sc(15)), new PointF(cx + AlertTheme.Sc(17), bottom - AlertTheme.Sc(10)), new PointF(cx - AlertTheme.Sc(17), bottom - AlertTheme.Sc(10)) });
+                    bottomSand.AddPolygon(new[] { new PointF(cx, cy + AlertTheme.Sc(15)), new PointF(cx + AlertTheme.Sc(17), bottom - AlertTheme.Sc(10)), new PointF(cx - AlertTheme.Sc(17), bottom - AlertTheme.Sc(10)) });
                     using (var tb = new LinearGradientBrush(new Rectangle(cx - AlertTheme.Sc(18), cy + AlertTheme.Sc(12), AlertTheme.Sc(36), AlertTheme.Sc(28)), Color.FromArgb(245, 205, 95), Color.FromArgb(145, 95, 25), LinearGradientMode.Vertical))
-                        g.FillPath(tb, tooth);
+                        g.FillPath(tb, bottomSand);
                 }
                 using (var shine = new Pen(Color.FromArgb(70, 255, 245, 190), AlertTheme.Sc(1)) { StartCap = LineCap.Round, EndCap = LineCap.Round })
                     g.DrawLine(shine, cx - AlertTheme.Sc(15), top + AlertTheme.Sc(8), cx - AlertTheme.Sc(5), cy - AlertTheme.Sc(3));
