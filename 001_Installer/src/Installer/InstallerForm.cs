@@ -271,11 +271,11 @@ internal sealed class InstallerForm : Form
             return;
         }
 
-        var installed = Version.Parse(AppProductVersion);
+        var setupVersion = Version.Parse(AppProductVersion);
         var existing = ParseVersion(_installedVersion);
-        if (existing == installed)
+        if (existing == setupVersion)
             SetMode(InstallerMode.SameVersion);
-        else if (existing < installed)
+        else if (existing < setupVersion)
             SetMode(InstallerMode.Upgrade);
         else
             SetMode(InstallerMode.NewerInstalled);
