@@ -16,7 +16,7 @@ internal class TileSizeDialog : Form
         catch { return px; }
     }
 
-    public double GridSize { get; private set; } = 400;
+    public double GridSize { get; private set; } = ExportSolidPlugin.Services.Surface.TileGridBuilder.DefaultGridSize;
 
     public TileSizeDialog()
     {
