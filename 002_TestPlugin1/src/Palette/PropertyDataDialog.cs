@@ -29,7 +29,7 @@ namespace ExportSolidPlugin.Palette
             var result = new List<PropertySetDefinitionItem>();
             using (var tr = db.TransactionManager.StartTransaction())
             {
-                foreach (var pair in CorridorPropertyDataService.ReadTargetPropertySetDefinitionIdsByNameInTransaction(tr, db).OrderBy(x => x.Key))
+                foreach (var pair in CorridorPropertyDataService.ReadPropertySetDefinitionIdsByNameInTransaction(tr, db).OrderBy(x => x.Key))
                 {
                     var item = new PropertySetDefinitionItem { Name = pair.Key, ObjectId = pair.Value };
                     try

@@ -72,7 +72,7 @@ namespace ExportSolidPlugin.Services
                 using (Transaction targetTr = targetDb.TransactionManager.StartTransaction())
                 {
                     Dictionary<long, string> targetDefNames =
-                        ReadTargetPropertySetDefinitionNamesInTransaction(targetTr, targetDb);
+                        ReadPropertySetDefinitionNamesInTransaction(targetTr, targetDb);
 
                     foreach (ObjectId solidId in solidIds)
                     {
@@ -361,7 +361,7 @@ namespace ExportSolidPlugin.Services
 
                     if (ids != null && ids.Count > 0)
                     {
-                        Dictionary<long, string> defNames = ReadTargetPropertySetDefinitionNamesInTransaction(tr, sourceObj.Database);
+                        Dictionary<long, string> defNames = ReadPropertySetDefinitionNamesInTransaction(tr, sourceObj.Database);
 
                         foreach (ObjectId psInstId in ids)
                         {
@@ -435,7 +435,7 @@ namespace ExportSolidPlugin.Services
 
                 using (Transaction tr = targetDb.TransactionManager.StartTransaction())
                 {
-                    Dictionary<string, ObjectId> byName = ReadTargetPropertySetDefinitionIdsByNameInTransaction(tr, targetDb);
+                    Dictionary<string, ObjectId> byName = ReadPropertySetDefinitionIdsByNameInTransaction(tr, targetDb);
 
                     foreach (PropertySetDefinitionItem d in validDefs)
                     {
@@ -503,7 +503,7 @@ namespace ExportSolidPlugin.Services
                         .Select(g => g.First())
                         .ToDictionary(d => d.Name.Trim(), d => d, StringComparer.OrdinalIgnoreCase);
 
-                    Dictionary<long, string> defNames = ReadTargetPropertySetDefinitionNamesInTransaction(tr, sourceObj.Database);
+                    Dictionary<long, string> defNames = ReadPropertySetDefinitionNamesInTransaction(tr, sourceObj.Database);
 
                     foreach (ObjectId psInstId in ids)
                     {
@@ -874,7 +874,7 @@ namespace ExportSolidPlugin.Services
             {
                 using (Transaction tr = targetDb.TransactionManager.StartTransaction())
                 {
-                    result = ReadTargetPropertySetDefinitionNamesInTransaction(tr, targetDb);
+                    result = ReadPropertySetDefinitionNamesInTransaction(tr, targetDb);
                     tr.Commit();
                 }
             }
@@ -882,7 +882,7 @@ namespace ExportSolidPlugin.Services
             return result;
         }
 
-        private static Dictionary<long, string> ReadTargetPropertySetDefinitionNamesInTransaction(Transaction tr, Database db)
+        private static Dictionary<long, string> ReadPropertySetDefinitionNamesInTransaction(Transaction tr, Database db)
         {
             var result = new Dictionary<long, string>();
 
@@ -919,7 +919,7 @@ namespace ExportSolidPlugin.Services
             return result;
         }
 
-        internal static Dictionary<string, ObjectId> ReadTargetPropertySetDefinitionIdsByNameInTransaction(Transaction tr, Database db)
+        internal static Dictionary<string, ObjectId> ReadPropertySetDefinitionIdsByNameInTransaction(Transaction tr, Database db)
         {
             var result = new Dictionary<string, ObjectId>(StringComparer.OrdinalIgnoreCase);
 
