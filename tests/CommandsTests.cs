@@ -5,7 +5,7 @@ using AcCore = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace BIMSolid.Tests
 {
-    // Load (job 1) and BIMSOLID without a drawing (job 2).
+    // Load and BIMSOLID without a drawing.
     public sealed class CommandsTests : LicenseTestKit.Isolated
     {
         [Fact]

@@ -19,7 +19,7 @@ using AcApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace BIMSolid.Tests
 {
-    // Corridor export to solids (job 8) and property data on the solids (job 9), through ExportService.ExportCorridors
+    // Corridor export to solids and property data on the solids, through ExportService.ExportCorridors
     // on the sample drawing (Main Road: Pave/Base/SubBase/Curb, 2 regions; Side Street: Pave/Base/SubBase, 1 region;
     // Future Ramp: no region). Codes chosen: Pave and Base (global) unless a test says otherwise.
     public sealed class CorridorExportTests

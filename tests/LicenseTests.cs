@@ -16,7 +16,7 @@ using Xunit;
 
 namespace BIMSolid.Tests
 {
-    // Sign-in (job 3) and the licence states (job 4).
+    // Sign-in and the licence states.
     public sealed class LicenseTests : LicenseTestKit.Isolated
     {
         [Fact]

@@ -20,7 +20,7 @@ using Timer = System.Windows.Forms.Timer;
 namespace BIMSolid.Tests
 {
     /// <summary>
-    /// The palette (job 6, with the codes of job 7 and the property data choice of job 9) over stand-in drawings,
+    /// The palette (with its codes and the property data choice) over stand-in drawings,
     /// started behind the licence check: PaletteHostService / ExportSolidPalette are created directly.
     /// </summary>
     public sealed class PaletteTests : IDisposable

@@ -16,7 +16,7 @@ using Document = Autodesk.AutoCAD.ApplicationServices.Document;
 
 namespace BIMSolid.Tests
 {
-    /// <summary>Surface export (issue 8): ExportService over a stand-in drawing, as the palette calls it.</summary>
+    /// <summary>Surface export: ExportService over a stand-in drawing, as the palette calls it.</summary>
     public sealed class SurfaceExportTests : IDisposable
     {
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "bimsolid_surface_" + Guid.NewGuid().ToString("N"));

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace BIMSolid.Tests
 {
-    // The update check (job 5).
+    // The update check.
     public sealed class UpdateTests : LicenseTestKit.Isolated
     {
         [Fact]
