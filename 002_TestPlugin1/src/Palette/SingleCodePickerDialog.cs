@@ -189,15 +189,15 @@ namespace ExportSolidPlugin.Palette
                 int x = ScalePx(16) + iconBadge.Width + ScalePx(12);
                 int maxW = header.Width - x - ScalePx(44);
                 if (maxW < 4) return;
-                using (var b1 = new SolidBrush(System.Drawing.Color.FromArgb(230, 220, 195)))
-                using (var f1 = new System.Drawing.Font("Segoe UI", 10.5f, FontStyle.Bold))
+                using (var titleBrush = new SolidBrush(System.Drawing.Color.FromArgb(230, 220, 195)))
+                using (var titleFont = new System.Drawing.Font("Segoe UI", 10.5f, FontStyle.Bold))
                 {
                     var sf = new StringFormat { Trimming = StringTrimming.EllipsisCharacter, FormatFlags = StringFormatFlags.NoWrap };
-                    g.DrawString(titleText, f1, b1, new RectangleF(x, ScalePx(10), maxW, ScalePx(24)), sf);
+                    g.DrawString(titleText, titleFont, titleBrush, new RectangleF(x, ScalePx(10), maxW, ScalePx(24)), sf);
                 }
-                using (var b2 = new SolidBrush(System.Drawing.Color.FromArgb(120, 201, 168, 76)))
-                using (var f2 = new System.Drawing.Font("Segoe UI", 8f))
-                    g.DrawString("Select one shape code", f2, b2, new RectangleF(x, ScalePx(34), maxW, ScalePx(18)));
+                using (var subBrush = new SolidBrush(System.Drawing.Color.FromArgb(120, 201, 168, 76)))
+                using (var subFont = new System.Drawing.Font("Segoe UI", 8f))
+                    g.DrawString("Select one shape code", subFont, subBrush, new RectangleF(x, ScalePx(34), maxW, ScalePx(18)));
             };
 
             // X button
