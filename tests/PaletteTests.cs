@@ -11,6 +11,7 @@ using ExportSolidPlugin;
 using ExportSolidPlugin.Models;
 using ExportSolidPlugin.Palette;
 using ExportSolidPlugin.Palette.Alerts;
+using ExportSolidPlugin.Services;
 using ExportSolidPlugin.Services.Main;
 using Xunit;
 using AcApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
@@ -62,6 +63,13 @@ namespace BIMSolid.Tests
 
             Assert.Equal(new[] { "Road C" }, CorridorBoxes(palette).Select(b => b.Text));
             Assert.Equal(new[] { "FG", "Pond" }, SurfaceRows(palette));
+
+            int refreshes = 0;
+            var auto = new AutoRefreshService(() => refreshes++);
+            auto.Attach();   // asks for a refresh 350 ms later
+            auto.Detach();
+            Pump(1000);
+            Assert.Equal(0, refreshes);
         }
 
         [Fact]

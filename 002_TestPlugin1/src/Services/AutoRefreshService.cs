@@ -52,6 +52,7 @@ namespace ExportSolidPlugin.Services
         {
             if (!_attached) return;
             _attached = false;
+            _debounceTimer.Stop();
 
             try
             {
