@@ -272,6 +272,10 @@ namespace ExportSolidPlugin.Services
                                             toRemove.Add(psInstId); Log("    => REMOVE (psd null)");
                                         }
                                     }
+                                    else if (!defId.IsNull && tr.GetObject(defId, OpenMode.ForRead) is PropertySetDefinition cleanedPsd && !DefinitionHasAnyProperties(cleanedPsd))
+                                    {
+                                        toRemove.Add(psInstId); Log("    => REMOVE (def empty)");
+                                    }
                                 }
                                 catch (Exception exInst)
                                 {
