@@ -149,7 +149,7 @@ namespace ExportSolidPlugin.Palette
                 if (message.StartsWith("TILE_END") || message.StartsWith("TILE: "))
                 {
                     _doneTiles = Math.Min(_doneTiles + 1, _totalTiles);
-                    _pb.Value = _doneTiles;
+                    SetPbValue(_totalTiles > 0 ? _doneTiles * 100 / _totalTiles : 0);
                     UpdateLabels();
                 }
                 if (message.StartsWith("SOLIDS: ") || message.Contains("SOLIDS="))
@@ -900,6 +900,7 @@ namespace ExportSolidPlugin.Palette
                 pbFill.Invalidate();
             };
             shimTimer.Start();
+            FormClosed += (s, e) => shimTimer.Dispose();
 
             pbWrap.Controls.Add(pbFill);
             _topBanner.Controls.Add(pbWrap);
@@ -1090,7 +1091,8 @@ namespace ExportSolidPlugin.Palette
 
             if (total <= 0) return;
 
-            node.Text = $"   ⏳   {surfaceName}  →  splitting tiles...  [{total} tiles]";
+            int done = _surfaceDoneTiles.TryGetValue(surfaceName, out int d) ? d : 0;
+            node.Text = $"   ⏳   {surfaceName}  →  splitting tiles...  [{done} / {total} tiles]";
             node.ForeColor = Color.FromArgb(161, 161, 170);
             node.NodeFont = new Font("Plus Jakarta Sans", 9.5f, FontStyle.Bold);
 
