@@ -195,6 +195,20 @@ namespace BIMSolid.Tests
             Assert.DoesNotContain(tree.Take(tree.IndexOf("✓ Side Street")), l => l.Contains("⚠"));
         }
 
+        [Fact]
+        public void ExportAll_CorridorsAndSurfaces_ShareOneProgressWindow()
+        {
+            using var run = new Run();
+            foreach (var s in run.State.Surfaces) s.Selected = s.DisplayName == "EG Small";
+            run.State.GlobalSurfaceDepthText = "-1";
+            var win = run.Service.OpenSharedProgressWindow("Exporting...", 3);
+            run.Service.ExportCorridors(null, ExportMode.CurrentDrawing, CorridorSolidMode.PerCode, BlockMode.NoBlock, MergerMode.NoMerge, ExportOutputMode.Dwg, win);
+            run.Service.ExportSurfaces(null, ExportMode.CurrentDrawing, win);
+
+            Assert.Same(win, run.Service.CurrentProgressWindow);
+            Assert.Equal(new[] { "✓ Main Road", "✓ Side Street", "⊘ Future Ramp", "✓ EG Small" }, run.Tree().Where(l => !l.StartsWith(" ")));
+        }
+
         // ── property data ────────────────────────────────────────────
 
         [Theory]
@@ -219,6 +233,28 @@ namespace BIMSolid.Tests
             Assert.Equal(expected.Split(new[] { '|' }, StringSplitOptions.RemoveEmptyEntries), PropertySets(db));
         }
 
+        [Fact]
+        public void PropertyData_ADefinitionLeftWithoutProperties_IsRemovedFromEverySolid()
+        {
+            using var run = new Run();
+            var db = run.Doc.Database;
+            var identity = PropertyDataDialog.ReadDefinitions(db).Where(d => d.Name == "Corridor Identity").ToList();
+            foreach (var p in identity[0].Properties) p.Visible = p.Name == "Corridor Name";
+            run.State.SelectedPropertySetDefinitions = identity;
+            run.State.IsPropertyDataEnabled = run.State.IsPropertyDataConfirmed = true;
+            run.Export(ExportMode.CurrentDrawing);
+            Assert.Equal(4, PropertySets(db).Count);
+
+            // the drawing's definition now holds Corridor Name only: a choice of another property leaves it empty
+            foreach (var p in identity[0].Properties) p.Visible = p.Name == "Region Name";
+            ObjectIdCollection solids;
+            using (var tr = db.TransactionManager.StartTransaction())
+                solids = new ObjectIdCollection(Entities(tr, (BlockTableRecord)tr.GetObject(((BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForRead))[BlockTableRecord.ModelSpace], OpenMode.ForRead))
+                    .OfType<Solid3d>().Select(s => s.ObjectId).ToArray());
+            new CorridorPropertyDataService().ProcessExportedPropertySets(db, solids, identity);
+            Assert.Empty(PropertySets(db));
+        }
+
         // ── helpers ──────────────────────────────────────────────────
 
         /// <summary>The sample drawing copied to a temp folder, opened as the active drawing and listed into a
@@ -228,7 +264,7 @@ namespace BIMSolid.Tests
             public readonly string Dir = Path.Combine(Path.GetTempPath(), "bimsolid_corridor_" + Guid.NewGuid().ToString("N"));
             public readonly Document Doc;
             public readonly StateStore State = new StateStore();
-            private readonly ExportService _export;
+            public readonly ExportService Service;
 
             public Run()
             {
@@ -240,11 +276,11 @@ namespace BIMSolid.Tests
                 data.RefreshFromDrawing(Doc);
                 State.GlobalCodes = new[] { "Pave", "Base" };
                 State.SetAllCorridorsChecked(true);
-                _export = new ExportService(State, data, null);
+                Service = new ExportService(State, data, null);
             }
 
             public void Export(ExportMode mode, BlockMode block = BlockMode.NoBlock, MergerMode merger = MergerMode.NoMerge)
-                => _export.ExportCorridors(mode == ExportMode.CurrentDrawing ? null : Dir, mode, CorridorSolidMode.PerCode, block, merger);
+                => Service.ExportCorridors(mode == ExportMode.CurrentDrawing ? null : Dir, mode, CorridorSolidMode.PerCode, block, merger);
 
             /// <summary>The progress window's tree, one line per node ("✓ Main Road", "  ✓ Pave"), separators left out.</summary>
             public List<string> Tree()
@@ -259,14 +295,14 @@ namespace BIMSolid.Tests
                         Walk(n.Nodes, depth + 1);
                     }
                 }
-                Walk(FindTree(_export.CurrentProgressWindow).Nodes, 0);
+                Walk(FindTree(Service.CurrentProgressWindow).Nodes, 0);
                 return lines;
             }
 
             public void Dispose()
             {
                 Solid3d.UnionFails = null;
-                try { _export.CurrentProgressWindow?.ForceClose(); } catch { }
+                try { Service.CurrentProgressWindow?.ForceClose(); } catch { }
                 try { Doc.CloseAndDiscard(); } catch { }
                 try { Directory.Delete(Dir, true); } catch { }
             }

@@ -530,14 +530,20 @@ namespace ExportSolidPlugin.Palette
                     if (string.IsNullOrWhiteSpace(folder)) return;
                 }
 
+                int selectedCorridors = _state.Corridors.Count(c => c.Selected), selectedSurfaces = _state.Surfaces.Count(s => s.Selected);
+                var sharedWin = corridors && surfaces && selectedCorridors > 0 && selectedSurfaces > 0
+                    ? _export.OpenSharedProgressWindow("Exporting...", selectedCorridors + selectedSurfaces) : null;
+
                 if (corridors)
-                    _export.ExportCorridors(folder, mode, CorridorSolidMode.PerCode, SelectedBlockMode, SelectedMergerMode);
+                    _export.ExportCorridors(folder, mode, CorridorSolidMode.PerCode, SelectedBlockMode, SelectedMergerMode, ExportOutputMode.Dwg, sharedWin);
 
                 if (surfaces)
                 {
-                    var failed = _export.ExportSurfaces(folder, mode);
+                    var failed = _export.ExportSurfaces(folder, mode, sharedWin);
                     if (failed != null && failed.Count > 0)
                         ResolveFailedSurfaces(failed, folder);
+                    else
+                        sharedWin?.MarkDone(success: true);
                 }
             }
             catch (Exception ex)
@@ -549,6 +555,7 @@ namespace ExportSolidPlugin.Palette
         private void ResolveFailedSurfaces(List<FailedSurfaceInfo> failed, string folder)
         {
             var win = _export.CurrentProgressWindow;
+            bool failedToExport = false;
             try
             {
                 List<FailedSurfaceInfo> chosen;
@@ -599,9 +606,14 @@ namespace ExportSolidPlugin.Palette
                     }
                 }
             }
+            catch
+            {
+                failedToExport = true;
+                throw;
+            }
             finally
             {
-                try { if (win != null && !win.IsDisposed) win.MarkDone(success: true); } catch { }
+                try { if (win != null && !win.IsDisposed) win.MarkDone(success: !failedToExport); } catch { }
             }
         }
     }

@@ -144,7 +144,7 @@ namespace ExportSolidPlugin.Services
             ExportCorridors(baseFolder, mode, corridorSolidMode, blockMode, mergerMode, ExportOutputMode.Dwg);
         }
 
-        public void ExportCorridors(string baseFolder, ExportMode mode, CorridorSolidMode corridorSolidMode, BlockMode blockMode, MergerMode mergerMode, ExportOutputMode outputMode)
+        public void ExportCorridors(string baseFolder, ExportMode mode, CorridorSolidMode corridorSolidMode, BlockMode blockMode, MergerMode mergerMode, ExportOutputMode outputMode, ExportProgressWindow existingWin = null)
         {
             var chosen = _state.Corridors.Where(x => x.Selected).ToList();
             if (chosen.Count == 0) return;
@@ -152,8 +152,8 @@ namespace ExportSolidPlugin.Services
             Document doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
             if (doc == null) return;
 
-            var win = OpenProgressWindow("Exporting Corridors...");
-            win.SetTotalTiles(chosen.Count);
+            var win = existingWin ?? OpenProgressWindow("Exporting Corridors...");
+            if (existingWin == null) win.SetTotalTiles(chosen.Count);
 
             using (doc.LockDocument())
             {
@@ -164,7 +164,7 @@ namespace ExportSolidPlugin.Services
                         _corridorService.BuildCorridorSolidsIntoDatabase(doc.Database, chosen, corridorSolidMode,
                             blockMode, mergerMode, win);
 
-                        win.MarkDone(success: true);
+                        if (existingWin == null) win.MarkDone(success: true);
                     }
                     else if (mode == ExportMode.NewDrawing)
                     {
@@ -179,7 +179,7 @@ namespace ExportSolidPlugin.Services
                             SurfaceExportService.SaveDatabase(db, outDwg);
                         }
 
-                        win.MarkDone(success: true);
+                        if (existingWin == null) win.MarkDone(success: true);
                     }
                     else if (mode == ExportMode.SeparateFiles)
                     {
@@ -200,7 +200,7 @@ namespace ExportSolidPlugin.Services
                             }
                         }
 
-                        win.MarkDone(success: true);
+                        if (existingWin == null) win.MarkDone(success: true);
                     }
                 }
                 catch (Exception ex)
@@ -211,7 +211,7 @@ namespace ExportSolidPlugin.Services
             }
         }
 
-        public List<FailedSurfaceInfo> ExportSurfaces(string baseFolder, ExportMode mode)
+        public List<FailedSurfaceInfo> ExportSurfaces(string baseFolder, ExportMode mode, ExportProgressWindow existingWin = null)
         {
             var failedRoute = new List<FailedSurfaceInfo>();
 
@@ -221,8 +221,8 @@ namespace ExportSolidPlugin.Services
             Document doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
             if (doc == null) return failedRoute;
 
-            var win = OpenProgressWindow("Exporting Surfaces...");
-            win.SetTotalTiles(surfaces.Count);
+            var win = existingWin ?? OpenProgressWindow("Exporting Surfaces...");
+            if (existingWin == null) win.SetTotalTiles(surfaces.Count);
 
             using (doc.LockDocument())
             {
@@ -244,7 +244,7 @@ namespace ExportSolidPlugin.Services
                                 Reason = "Too Many Triangles", SuggestedOutPath = null
                             });
                         }
-                        if (failedRoute.Count == 0) win.MarkDone(success: true);
+                        if (failedRoute.Count == 0 && existingWin == null) win.MarkDone(success: true);
                         return failedRoute;
                     }
 
@@ -277,7 +277,7 @@ namespace ExportSolidPlugin.Services
                                 Reason = "Too Many Triangles", SuggestedOutPath = null
                             });
                         }
-                        if (failedRoute.Count == 0) win.MarkDone(success: true);
+                        if (failedRoute.Count == 0 && existingWin == null) win.MarkDone(success: true);
                         return failedRoute;
                     }
 
@@ -289,7 +289,7 @@ namespace ExportSolidPlugin.Services
                         Directory.CreateDirectory(root);
 
                         var surfaceOnlyJobs = new List<SurfaceOnlyJob>();
-                        win.SetTotalTiles(surfaces.Count);
+                        if (existingWin == null) win.SetTotalTiles(surfaces.Count);
                         foreach (var s in surfaces)
                         {
                             string outDwg = Path.Combine(root,
@@ -312,7 +312,7 @@ namespace ExportSolidPlugin.Services
                                 Reason = "Too Many Triangles", SuggestedOutPath = sj.OutPath
                             });
                         }
-                        if (failedRoute.Count == 0) win.MarkDone(success: true);
+                        if (failedRoute.Count == 0 && existingWin == null) win.MarkDone(success: true);
                         return failedRoute;
                     }
                 }
