@@ -152,6 +152,9 @@ namespace BIMSolid.Tests
             OpenSite();
             _state.GlobalSurfaceDepthText = "-2";
             var info = Assert.Single(_export.ExportSurfaces(_dir, ExportMode.CurrentDrawing));
+            _export.CurrentProgressWindow.SetSurfaceTotalTiles("Large", 4);
+            _export.CurrentProgressWindow.MarkTileDone("Large", "TILE_001", true);
+            Assert.Contains("⏳   Large  →  splitting tiles...  [1 / 4 tiles]", Tree());
             string solidsPath = Path.Combine(_dir, "Large_solids.dwg"), surfacesPath = Path.Combine(_dir, "Large_surfaces.dwg");
 
             _export.ExportSurfaceAsSolid(_doc.Database, info, solidsPath, 100);
