@@ -157,7 +157,8 @@ namespace ExportSolidPlugin.Palette
                     BackColor = alt ? Color.FromArgb(18, 14, 14) : Color.FromArgb(14, 14, 18),
                     Font      = new Font("Segoe UI", 10f),
                     Tag       = f,
-                    ForeColor = Color.FromArgb(200, 200, 215)
+                    ForeColor = Color.FromArgb(200, 200, 215),
+                    UseItemStyleForSubItems = false
                 };
                 item.SubItems.Add(new ListViewItem.ListViewSubItem
                 {
