@@ -44,9 +44,10 @@ namespace ExportSolidPlugin.Services.Surface
             }
 
             string reason;
+            TinSurface tileSurface = null;
             try
             {
-                TinSurface tileSurface = ClipSurfaceToTile(trOut, clonedSurfaceId, triangleIndex, minX, minY, maxX, maxY);
+                tileSurface = ClipSurfaceToTile(trOut, clonedSurfaceId, triangleIndex, minX, minY, maxX, maxY);
                 if (tileSurface == null)
                 {
                     ReportFailure(log, tile, tileName, depth, "No surface triangles in tile");
@@ -59,6 +60,7 @@ namespace ExportSolidPlugin.Services.Surface
                 output.Layer = tileName;
                 ms.AppendEntity(output);
                 trOut.AddNewlyCreatedDBObject(output, true);
+                if (output != tileSurface) tileSurface.Dispose();
                 _surfaceCounter++;
                 succeededTileIds?.Add(tile.OutTileId);
                 if (depth > 0) log?.SubTileOk(tile.ParentLayerName, tileName);
@@ -67,6 +69,7 @@ namespace ExportSolidPlugin.Services.Surface
             catch (Exception ex)
             {
                 reason = ex.Message;
+                if (tileSurface != null && tileSurface.ObjectId.IsNull) tileSurface.Dispose();
             }
 
             if (depth >= MaxSplitDepth)
