@@ -163,7 +163,7 @@ namespace ExportSolidPlugin.Palette.Alerts
                 using (var f = new Font("Segoe UI", 9.5f, FontStyle.Bold))
                 using (var b = new SolidBrush(Color.FromArgb(renewH ? 230 : 165, AlertTheme.Gold.R, AlertTheme.Gold.G, AlertTheme.Gold.B)))
                 {
-                    var sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
+                    using var sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
                     g.DrawString("Renew Plan", f, b, new RectangleF(0, 0, btnRenew.Width, btnRenew.Height), sf);
                 }
             };
@@ -197,7 +197,7 @@ namespace ExportSolidPlugin.Palette.Alerts
                 using (var f = new Font("Segoe UI", 11f, FontStyle.Bold))
                 using (var b = new SolidBrush(Color.FromArgb(okH ? 255 : 220, AlertTheme.Gold.R, AlertTheme.Gold.G, AlertTheme.Gold.B)))
                 {
-                    var sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
+                    using var sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
                     g.DrawString("OK", f, b, new RectangleF(0, 0, btnOk.Width, btnOk.Height), sf);
                 }
             };
