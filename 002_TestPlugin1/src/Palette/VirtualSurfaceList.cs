@@ -577,7 +577,7 @@ namespace ExportSolidPlugin.Palette
                 g.FillRectangle(bgb, e.ClipRectangle);
 
             var rlistClip = new Rectangle(0, HEADER_H, Width, Height - HEADER_H);
-            var rgn = new Region(rlistClip);
+            using var rgn = new Region(rlistClip);
             g.Clip = rgn;
 
             for (int i = 0; i < _rows.Count; i++)
@@ -624,8 +624,8 @@ namespace ExportSolidPlugin.Palette
             using (var sep = new Pen(Color.FromArgb(180, 255, 255, 255), 1f))
                 g.DrawLine(sep, rx + chkColW, ry + 6, rx + chkColW, ry + rh - 6);
 
-            var sfL = new StringFormat { Alignment = StringAlignment.Near, LineAlignment = StringAlignment.Center };
-            var sfC = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
+            using var sfL = new StringFormat { Alignment = StringAlignment.Near, LineAlignment = StringAlignment.Center };
+            using var sfC = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
 
             using (var hdBrush = new SolidBrush(Color.FromArgb(180, 201, 168, 76)))
             {
@@ -665,7 +665,7 @@ namespace ExportSolidPlugin.Palette
             {
                 using (var lb = new SolidBrush(Color.FromArgb(140, 201, 168, 76)))
                     g.DrawString("Depth", _fontHeader, lb, new RectangleF(labelX, ry, labelW, rh),
-                        new StringFormat { LineAlignment = StringAlignment.Center });
+                        sfL);
             }
         }
 
@@ -731,7 +731,7 @@ namespace ExportSolidPlugin.Palette
             float textW = nameW - (IconSurface != null ? (iconSize + iconGap) : 0);
             using (var nb = new SolidBrush(nameColor))
             {
-                var sfL = new StringFormat
+                using var sfL = new StringFormat
                 {
                     LineAlignment = StringAlignment.Center,
                     Trimming      = StringTrimming.EllipsisCharacter,
@@ -755,7 +755,7 @@ namespace ExportSolidPlugin.Palette
                 isEditing ? 1.8f : 1.2f))
                 g.DrawPath(pen, path);
 
-            var sfC = new StringFormat
+            using var sfC = new StringFormat
             {
                 Alignment     = StringAlignment.Center,
                 LineAlignment = StringAlignment.Center
