@@ -103,7 +103,7 @@ public sealed class NoInternetDialog : Form
             g.DrawPath(pp, pl);
             using var f = new Font("Segoe UI", 11f, FontStyle.Bold);
             using var tb = new SolidBrush(Color.FromArgb(okH?255:220,AlertTheme.Gold.R,AlertTheme.Gold.G,AlertTheme.Gold.B));
-            var sf = new StringFormat{Alignment=StringAlignment.Center,LineAlignment=StringAlignment.Center};
+            using var sf = new StringFormat{Alignment=StringAlignment.Center,LineAlignment=StringAlignment.Center};
             g.DrawString("OK", f, tb, r, sf);
         };
         btnOk.MouseEnter += (_, _) => { okH = true; btnOk.Invalidate(); };
