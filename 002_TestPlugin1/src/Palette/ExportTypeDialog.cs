@@ -25,7 +25,7 @@ namespace ExportSolidPlugin.Palette
 
             Load += (s, e) =>
             {
-                var path = new GraphicsPath();
+                using var path = new GraphicsPath();
                 int r = Sc(12);
                 path.AddArc(0, 0, r * 2, r * 2, 180, 90);
                 path.AddArc(Width - r * 2, 0, r * 2, r * 2, 270, 90);
