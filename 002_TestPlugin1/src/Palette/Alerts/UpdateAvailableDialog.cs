@@ -129,7 +129,7 @@ namespace ExportSolidPlugin.Palette.Alerts
                 using (var f = new Font("Segoe UI", 9.5f, FontStyle.Bold))
                 using (var b = new SolidBrush(Color.FromArgb(laterH ? 230 : 165, AlertTheme.Gold.R, AlertTheme.Gold.G, AlertTheme.Gold.B)))
                 {
-                    var sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
+                    using var sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
                     g.DrawString("Later", f, b, new RectangleF(0, 0, btnLater.Width, btnLater.Height), sf);
                 }
             };
