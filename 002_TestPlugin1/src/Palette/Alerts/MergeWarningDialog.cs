@@ -94,7 +94,7 @@ public sealed class MergeWarningDialog : Form
             g.DrawPath(pp, pl);
             using var f = new Font("Segoe UI", 10.5f, FontStyle.Bold);
             using var tb = new SolidBrush(filled ? AlertTheme.Gold : AlertTheme.TextDim);
-            var sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
+            using var sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
             g.DrawString(text, f, tb, r, sf);
         };
         btn.MouseEnter += (_, _) => { hover = true; btn.Invalidate(); };
