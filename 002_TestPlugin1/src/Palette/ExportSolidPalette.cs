@@ -24,6 +24,7 @@ namespace ExportSolidPlugin.Palette
         private static readonly Color CellBg   = Color.FromArgb(24, 24, 31);
         private static readonly Color TextMain = Color.FromArgb(220, 220, 232);
         private static readonly Color TextDim  = Color.FromArgb(100, 100, 115);
+        private static readonly Font CellFont = new Font("Segoe UI", 8f);
 
         private static int Sc(int px)
         {
@@ -324,7 +325,7 @@ namespace ExportSolidPlugin.Palette
                         Bounds = new Rectangle(width - (5 - index) * (cellW + Sc(2)), Sc(3), cellW, rowH - Sc(6)),
                         Anchor = AnchorStyles.Right | AnchorStyles.Top,
                         TextAlign = ContentAlignment.MiddleCenter, BackColor = CellBg,
-                        ForeColor = empty ? TextDim : Theme.Gold, Font = new Font("Segoe UI", 8f)
+                        ForeColor = empty ? TextDim : Theme.Gold, Font = CellFont
                     };
                     cell.Click += (s, e) => PickCorridorCode(item, index);
                     row.Controls.Add(cell);
