@@ -175,8 +175,9 @@ namespace ExportSolidPlugin.Palette
                 }
                 using (var b = new SolidBrush(Gold))
                 {
-                    var sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
-                    g.DrawString("◆", new System.Drawing.Font("Segoe UI", 16f, FontStyle.Bold), b, br, sf);
+                    using var sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
+                    using var badgeFont = new System.Drawing.Font("Segoe UI", 16f, FontStyle.Bold);
+                    g.DrawString("◆", badgeFont, b, br, sf);
                 }
             };
 
@@ -192,7 +193,7 @@ namespace ExportSolidPlugin.Palette
                 using (var titleBrush = new SolidBrush(System.Drawing.Color.FromArgb(230, 220, 195)))
                 using (var titleFont = new System.Drawing.Font("Segoe UI", 10.5f, FontStyle.Bold))
                 {
-                    var sf = new StringFormat { Trimming = StringTrimming.EllipsisCharacter, FormatFlags = StringFormatFlags.NoWrap };
+                    using var sf = new StringFormat { Trimming = StringTrimming.EllipsisCharacter, FormatFlags = StringFormatFlags.NoWrap };
                     g.DrawString(titleText, titleFont, titleBrush, new RectangleF(x, ScalePx(10), maxW, ScalePx(24)), sf);
                 }
                 using (var subBrush = new SolidBrush(System.Drawing.Color.FromArgb(120, 201, 168, 76)))
