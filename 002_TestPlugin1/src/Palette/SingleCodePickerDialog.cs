@@ -404,7 +404,8 @@ namespace ExportSolidPlugin.Palette
                         g.FillRectangle(hlBg, cursorX - 1f, ty - 1, matchW + 2f, e.Item.Font.Height + 2);
                         
                     using (var hlBrush = new SolidBrush(Color.FromArgb(180, 120, 20)))
-                        g.DrawString(match, new System.Drawing.Font(e.Item.Font, FontStyle.Bold), hlBrush, cursorX, ty);
+                    using (var matchFont = new System.Drawing.Font(e.Item.Font, FontStyle.Bold))
+                        g.DrawString(match, matchFont, hlBrush, cursorX, ty);
                         
                     cursorX += matchW - 2f;
                     if (!string.IsNullOrEmpty(post))
@@ -416,7 +417,8 @@ namespace ExportSolidPlugin.Palette
                 else
                 {
                     using (var tb = new SolidBrush(txtCol))
-                        g.DrawString(txt, sel ? new System.Drawing.Font(e.Item.Font, FontStyle.Bold) : e.Item.Font, tb, tx, ty);
+                    using (var selFont = sel ? new System.Drawing.Font(e.Item.Font, FontStyle.Bold) : null)
+                        g.DrawString(txt, selFont ?? e.Item.Font, tb, tx, ty);
                 }
 
                 // Divider - professional bottom line
