@@ -62,6 +62,7 @@ namespace ExportSolidPlugin.Palette
         private static readonly System.Drawing.Color BgSel   = System.Drawing.Color.FromArgb(240, 220, 140); // Solid Gold Uniform Selected
         private static readonly System.Drawing.Color Gold    = System.Drawing.Color.FromArgb(201, 168, 76);  // DesignTokens.Brand.Tertiary
         private static readonly System.Drawing.Color TxtMain = System.Drawing.Color.FromArgb(210, 210, 220); // Metallic Silver text
+        private static readonly System.Drawing.Font ItemFont = new System.Drawing.Font("Segoe UI", 10f);
 
         // ── Public API ────────────────────────────────────────────────
         public bool IsConfirmed { get; private set; }
@@ -555,7 +556,7 @@ namespace ExportSolidPlugin.Palette
 
             foreach (var code in codes ?? Array.Empty<string>())
             {
-                var item = new ListViewItem(code) { Font = new System.Drawing.Font("Segoe UI", 10f) };
+                var item = new ListViewItem(code) { Font = ItemFont };
                 _lv.Items.Add(item);
                 if (preSel != null && string.Equals(code, preSel, StringComparison.OrdinalIgnoreCase))
                     reSelectItem = item;
