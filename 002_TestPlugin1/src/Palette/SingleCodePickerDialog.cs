@@ -691,13 +691,15 @@ namespace ExportSolidPlugin.Palette
             {
                 int r = Sc(12);
                 int w = this.Width, h = this.Height;
-                var path = new System.Drawing.Drawing2D.GraphicsPath();
+                using var path = new System.Drawing.Drawing2D.GraphicsPath();
                 path.AddArc(0, 0, r * 2, r * 2, 180, 90);
                 path.AddArc(w - r * 2, 0, r * 2, r * 2, 270, 90);
                 path.AddArc(w - r * 2, h - r * 2, r * 2, r * 2, 0, 90);
                 path.AddArc(0, h - r * 2, r * 2, r * 2, 90, 90);
                 path.CloseFigure();
+                var oldRegion = this.Region;
                 this.Region = new System.Drawing.Region(path);
+                oldRegion?.Dispose();
             }
             catch { }
         }
