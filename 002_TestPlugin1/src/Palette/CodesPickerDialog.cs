@@ -229,8 +229,9 @@ namespace ExportSolidPlugin.Palette
                 // آیکن hamburger شبیه main panel
                 using (var gb = new SolidBrush(Gold))
                 {
-                    var sf = new StringFormat { Alignment=StringAlignment.Center, LineAlignment=StringAlignment.Center };
-                    g.DrawString("≡", new Font("Segoe UI",18f,FontStyle.Bold), gb,
+                    using var sf = new StringFormat { Alignment=StringAlignment.Center, LineAlignment=StringAlignment.Center };
+                    using var badgeFont = new Font("Segoe UI",18f,FontStyle.Bold);
+                    g.DrawString("≡", badgeFont, gb,
                         r, sf);
                 }
             };
@@ -244,7 +245,7 @@ namespace ExportSolidPlugin.Palette
                 using (var titleBrush = new SolidBrush(Color.FromArgb(230,220,195)))
                 using (var titleFont = new Font("Segoe UI", 11f, FontStyle.Bold))
                 {
-                    var sf = new StringFormat { Trimming=StringTrimming.EllipsisCharacter, FormatFlags=StringFormatFlags.NoWrap };
+                    using var sf = new StringFormat { Trimming=StringTrimming.EllipsisCharacter, FormatFlags=StringFormatFlags.NoWrap };
                     g.DrawString(string.IsNullOrWhiteSpace(title) ? "Set Codes" : title, titleFont, titleBrush,
                         new RectangleF(textX, Sc(10), textW, Sc(24)), sf);
                 }
