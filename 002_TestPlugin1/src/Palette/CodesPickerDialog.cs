@@ -528,7 +528,8 @@ namespace ExportSolidPlugin.Palette
                     using (var hl = new SolidBrush(Color.FromArgb(120,201,168,76)))
                         g.FillRectangle(hl, cx - 1f, ty - 1, matchW + 2f, e.Item.Font.Height + 2);
                     using (var mb = new SolidBrush(Color.FromArgb(180,120,20)))
-                        g.DrawString(match, new Font(e.Item.Font, FontStyle.Bold), mb, cx, ty);
+                    using (var matchFont = new Font(e.Item.Font, FontStyle.Bold))
+                        g.DrawString(match, matchFont, mb, cx, ty);
                     cx += matchW - 2f;
                     if (!string.IsNullOrEmpty(after))
                     {
@@ -539,7 +540,8 @@ namespace ExportSolidPlugin.Palette
                 else
                 {
                     using (var tb = new SolidBrush(textColor))
-                        g.DrawString(itemText, isChecked ? new Font(e.Item.Font, FontStyle.Bold) : e.Item.Font, tb, tx, ty);
+                    using (var checkedFont = isChecked ? new Font(e.Item.Font, FontStyle.Bold) : null)
+                        g.DrawString(itemText, checkedFont ?? e.Item.Font, tb, tx, ty);
                 }
 
                 using (var sep = new Pen(Color.FromArgb(isEven ? 180 : 22, 201,168,76), 0.5f))
