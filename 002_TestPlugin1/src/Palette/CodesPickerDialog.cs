@@ -26,6 +26,7 @@ namespace ExportSolidPlugin.Palette
         private static readonly Color BgSel   = Color.FromArgb(240, 220, 140); // light gold
         private static readonly Color Gold    = Color.FromArgb(201, 168,  76);
         private static readonly Color TxtMain = Color.FromArgb(210, 210, 220);
+        private static readonly Font ItemFont = new Font("Segoe UI", 10f);
         private const int EM_SETCUEBANNER = 0x1501;
         [DllImport("user32.dll", CharSet = CharSet.Unicode)]
         private static extern IntPtr SendMessage(IntPtr hWnd, int msg, IntPtr wParam, string lParam);
@@ -731,7 +732,7 @@ namespace ExportSolidPlugin.Palette
 
             foreach (var c in (codes ?? Array.Empty<string>()))
             {
-                var item = new ListViewItem(c) { Tag = pre.Contains(c), Font = new Font("Segoe UI",10f) };
+                var item = new ListViewItem(c) { Tag = pre.Contains(c), Font = ItemFont };
                 _lv.Items.Add(item);
             }
 
