@@ -330,7 +330,7 @@ namespace ExportSolidPlugin.Palette
                     using (var path = RoundedPanel.GetRoundRectPath(Rectangle.Inflate(r,-1,-1),5))
                         g.DrawPath(pb, path);
                     Color tc = hover ? Gold : Color.FromArgb(170,142,58);
-                    var sf = new StringFormat{Alignment=StringAlignment.Center,LineAlignment=StringAlignment.Center};
+                    using var sf = new StringFormat{Alignment=StringAlignment.Center,LineAlignment=StringAlignment.Center};
                     using (var tb = new SolidBrush(tc)) g.DrawString(b.Text, b.Font, tb, r, sf);
                 };
                 b.MouseEnter += (s,e) => { hover=true;  b.Invalidate(); };
@@ -710,7 +710,9 @@ namespace ExportSolidPlugin.Palette
                     path.AddArc(w - r * 2, h - r * 2, r * 2, r * 2, 0, 90);
                     path.AddArc(0, h - r * 2, r * 2, r * 2, 90, 90);
                     path.CloseFigure();
+                    var oldRegion = Region;
                     Region = new Region(path);
+                    oldRegion?.Dispose();
                 }
             }
             catch { }
