@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -97,6 +98,8 @@ namespace BIMSolid.Tests
             }
         }
 
+        private static IEnumerable<Control> All(Control c) => new[] { c }.Concat(c.Controls.Cast<Control>().SelectMany(All));
+
         private List<string> Tree()
         {
             var lines = new List<string>();
@@ -152,6 +155,17 @@ namespace BIMSolid.Tests
             OpenSite();
             _state.GlobalSurfaceDepthText = "-2";
             var info = Assert.Single(_export.ExportSurfaces(_dir, ExportMode.CurrentDrawing));
+            using (var dlg = new FailedSurfacesDialog(new List<FailedSurfaceInfo> { info }))
+            {
+                dlg.Show();
+                var list = All(dlg).OfType<ListView>().First();
+                for (int i = 0; i < 30; i++) { Application.DoEvents(); System.Threading.Thread.Sleep(10); }
+                using var shot = new Bitmap(list.Width, list.Height);
+                using (var g = Graphics.FromImage(shot)) g.CopyFromScreen(list.PointToScreen(Point.Empty), Point.Empty, list.Size);
+                var reason = list.Items[0].SubItems[1].Bounds;
+                Assert.Contains(Enumerable.Range(reason.Left, reason.Width).SelectMany(x => Enumerable.Range(reason.Top, reason.Height).Select(y => shot.GetPixel(x, y))),
+                    c => c.R > 150 && c.G < 110);   // the reason is drawn red
+            }
             _export.CurrentProgressWindow.SetSurfaceTotalTiles("Large", 4);
             _export.CurrentProgressWindow.MarkTileDone("Large", "TILE_001", true);
             Assert.Contains("⏳   Large  →  splitting tiles...  [1 / 4 tiles]", Tree());
